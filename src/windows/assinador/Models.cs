@@ -1,0 +1,14 @@
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Windows.Forms;
+
+// Tipos auxiliares do assinador.
+namespace PelroTor {
+    // Entrada de um dicionario PDF: chave e posicoes do valor.
+    internal struct DictEntry
+    {
+        public string Key;
+        public int VS;
+        public int VE;
+    }
+}
