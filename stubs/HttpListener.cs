@@ -90,7 +90,7 @@ namespace System.Net
         {
             Stream s = client.GetStream();
             var head = new StringBuilder();
-            while (!head.ToString().EndsWith("\r\n\r\n", StringComparison.Ordinal))
+            while (head.Length < 4 || head.ToString(head.Length - 4, 4) != "\r\n\r\n")
             {
                 int b = s.ReadByte();
                 if (b < 0) throw new IOException("conexão fechada antes do fim do pedido");
