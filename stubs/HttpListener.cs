@@ -212,19 +212,22 @@ namespace System.Net.WebSockets
         public override string CloseStatusDescription { get { return closeDescription; } }
         public override string SubProtocol { get { return null; } }
 
+        // Lê ao menos um byte; a conexão fechada no meio é erro.
+        private async Task<int> ReadSome(byte[] b, int offset, int count, CancellationToken ct)
+        {
+            int n = await stream.ReadAsync(b, offset, count, ct);
+            if (n == 0)
+            {
+                state = WebSocketState.Aborted;
+                throw new WebSocketException(WebSocketError.ConnectionClosedPrematurely);
+            }
+            return n;
+        }
+
         private async Task<byte[]> ReadExactly(int count, CancellationToken ct)
         {
             var b = new byte[count];
-            for (int got = 0; got < count; )
-            {
-                int n = await stream.ReadAsync(b, got, count - got, ct);
-                if (n == 0)
-                {
-                    state = WebSocketState.Aborted;
-                    throw new WebSocketException(WebSocketError.ConnectionClosedPrematurely);
-                }
-                got += n;
-            }
+            for (int got = 0; got < count; ) got += await ReadSome(b, got, count - got, ct);
             return b;
         }
 
@@ -268,12 +271,7 @@ namespace System.Net.WebSockets
                 if (len == 0) return new WebSocketReceiveResult(0, messageType, fin);
             }
 
-            int n = await stream.ReadAsync(buffer.Array, buffer.Offset, (int)Math.Min(buffer.Count, frameLeft), ct);
-            if (n == 0)
-            {
-                state = WebSocketState.Aborted;
-                throw new WebSocketException(WebSocketError.ConnectionClosedPrematurely);
-            }
+            int n = await ReadSome(buffer.Array, buffer.Offset, (int)Math.Min(buffer.Count, frameLeft), ct);
             Unmask(buffer.Array, buffer.Offset, n);
             frameLeft -= n;
             return new WebSocketReceiveResult(n, messageType, frameLeft == 0 && frameFin);

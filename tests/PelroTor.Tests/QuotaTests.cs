@@ -13,6 +13,7 @@ namespace PelroTor.Tests
 
         static void Store(string file, string reg)
         {
+            Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
             if (file == null) File.Delete(FilePath);
             else File.WriteAllText(FilePath, file);
             using (var k = Registry.CurrentUser.CreateSubKey(RegPath))
@@ -25,7 +26,6 @@ namespace PelroTor.Tests
         [Fact]
         public void CountsFiveFreeSignatures()
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
             Store(null, null);
             Assert.Equal(5, Quota.Remaining());
             for (int used = 1; used <= 5; used++)
@@ -38,7 +38,6 @@ namespace PelroTor.Tests
         [Fact]
         public void TamperedOrStaleCountsDoNotGiveSignaturesBack()
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
             Store(null, null);
             Quota.Add(1);
             string one = File.ReadAllText(FilePath);
