@@ -9,8 +9,8 @@ namespace PelroTor.Tests
     // com stubs/ no PATH (cmd.exe apaga a pasta).
     public class InstallerTests
     {
-        const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + Installer.UninstallKey;
-        const string ProtocolKey = @"Software\Classes\" + Installer.ProtocolName;
+        const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\GalveniaAssinador";
+        const string ProtocolKey = @"Software\Classes\galvenia-assinador";
 
         [Fact]
         public void RegisterThenRemoveAll()

@@ -81,6 +81,10 @@ namespace PelroTor.Tests
                 {
                     var noGrant = await Ask(ws, new { command = "sign", thumbprint = "00", data = "AAAA", requestId = 1 });
                     Assert.Equal("not_authorized", noGrant["error"]);
+                    // Com o certificado de teste escolhido, outra impressão digital segue recusada.
+                    await Ask(ws, new { command = "selectCertificate", testSubject = "FULANA DE TESTE", requestId = 3 });
+                    var otherThumb = await Ask(ws, new { command = "sign", thumbprint = "00", data = "AAAA", requestId = 4 });
+                    Assert.Equal("not_authorized", otherThumb["error"]);
                     Assert.Equal("mensagem inválida", (await Ask(ws, "isto não é JSON"))["error"]);
                     Assert.Equal("comando desconhecido", (await Ask(ws, new { command = "formatar", requestId = 2 }))["error"]);
                 }

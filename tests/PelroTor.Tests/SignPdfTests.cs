@@ -100,7 +100,9 @@ namespace PelroTor.Tests
             byte[] changed = (byte[])withSheet.Clone();
             int at = PdfLex.L1.GetString(changed).IndexOf("(Pagina 1)", StringComparison.Ordinal);
             changed[at + 7] = (byte)'7';
-            Assert.All(SignatureReader.Read(changed), s => Assert.False(s.Intact));
+            List<SigInfo> broken = SignatureReader.Read(changed);
+            Assert.Equal(2, broken.Count);
+            Assert.All(broken, s => Assert.False(s.Intact));
         }
 
         [Fact]
