@@ -61,6 +61,14 @@ namespace PelroTor.Tests
             List<PendingField> free = PendingFields.Find(new PdfFile(first));
             Assert.Equal(new[] { 2, 3 }, free.Select(f => f.Index));
             Assert.Equal(new[] { 1, 2 }, free.Select(f => f.Page));
+            // Com mais de um lugar livre o diálogo propõe "outras pessoas", mas "só eu" ainda vale.
+            using (var modeDlg = new SignModeDialog(1, 1, free.Count))
+            {
+                Assert.Equal(SignMode.OthersAfter, modeDlg.Mode);
+                modeDlg.Show();
+                modeDlg.Controls.OfType<System.Windows.Forms.RadioButton>().First(b => b.Text.StartsWith("Só eu")).PerformClick();
+                Assert.Equal(SignMode.Alone, modeDlg.Mode);
+            }
             List<PageGeo> geos = Seal.ListPages(new PdfFile(pdf));
             for (int i = 0; i < 2; i++)
             {

@@ -101,7 +101,7 @@ namespace PelroTor {
         DialogResult = DialogResult.Cancel
       };
       AcceptButton = ok; CancelButton = cancel;
-      if (reservedFree > 1) others.Checked = true;
+      if (reservedFree > 1) { alone.Checked = false; others.Checked = true; }
       else if (reservedFree == 1) alone.Checked = true;
       Controls.AddRange(new Control[] { header, sig, alone, aloneHelp, others,
         principalHelp, countLabel, count, none, noneHelp, ok, cancel });
