@@ -221,7 +221,7 @@ namespace PelroTor
                     footRootRef = PagesRef(pdf.GetObjText(pdf.RootNum));
                     fpageCount = Seal.ListPages(pdf).Count;
                     SP0 = n++; fAP = n++; fFNTR = n++; fFNTB = n++; fLogo = n++; fSMask = n++;
-                    if (pg != null && IndexOf(input, "/NM (S4UFooter)", 0) < 0 && IndexOf(input, "/verificar?c=S4U-", 0) < 0)
+                    if (pg != null && into == null && IndexOf(input, "/NM (S4UFooter)", 0) < 0 && IndexOf(input, "/verificar?c=S4U-", 0) < 0)
                     {
                         footPages = Seal.ListPages(pdf);
                         foreach (PageGeo fpg in footPages) { fhNum.Add(n++); fhAP.Add(n++); }

@@ -104,6 +104,13 @@ namespace PelroTor.Tests
             Assert.False(again.Added);
             Assert.Equal("o documento já tem a folha de assinatura do GALVENIA", again.SkippedReason);
 
+            // Folha ao assinar num lugar reservado: o rodapé só conta como posto se estiver nas páginas.
+            byte[] reserved = Sign(pdf, Place(1, 0.5, 0.8, 200, 54), Sheet(false), new List<SealPlace> { Place(1, 0.1, 0.5, 120, 40) });
+            var intoSheet = Sheet(true, 2, true);
+            byte[] filled = Sign(reserved, null, intoSheet, null, PendingFields.Find(new PdfFile(reserved))[0]);
+            Assert.True(intoSheet.Added);
+            Assert.Equal(intoSheet.FooterAdded, Seal.ListPages(new PdfFile(filled))[0].Y0 < 0);
+
             // Um byte assinado mudado depois: a assinatura não confere mais.
             byte[] changed = (byte[])withSheet.Clone();
             int at = PdfLex.L1.GetString(changed).IndexOf("(Pagina 1)", StringComparison.Ordinal);
