@@ -1,7 +1,7 @@
 // Substituto (fora do Windows) do HttpListener do .NET Framework, com WebSocket.
 // O HttpListener do Mono não faz o upgrade (IsWebSocketRequest é sempre false e
 // AcceptWebSocketAsync não está implementado); no Windows quem faz é o servidor HTTP
-// do sistema. Aqui, sobre um TcpListener: só o que o Server (src/signer/src/Signer.cs)
+// do sistema. Aqui, sobre um TcpListener: só o que o Server (src/PelroTor/Server.cs)
 // chama, nos namespaces dos tipos que substitui, e um WebSocket de servidor (RFC 6455).
 using System;
 using System.Collections.Concurrent;
