@@ -1,7 +1,3 @@
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Windows.Forms;
-
 // Tipos auxiliares do assinador.
 namespace PelroTor {
     // Entrada de um dicionario PDF: chave e posicoes do valor.

@@ -1,4 +1,3 @@
-using PelroTor;
 using System;
 using System.Collections.Generic;
 using System.IO;
