@@ -4,7 +4,7 @@ namespace PelroTor {
     internal struct DictEntry
     {
         public string Key;
-        public int VS;
-        public int VE;
+        public int ValueStart;
+        public int ValueEnd;
     }
 }

@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace PelroTor {
     internal sealed class PdfFile {
-        public readonly byte[] D;
+        public readonly byte[] Data;
         public int RootNum;
         public string InfoRef;
         public string IdText;
@@ -12,15 +12,15 @@ namespace PelroTor {
         public long LastStartXref;
         public bool LastIsXrefStream;
         public bool Recovered;
-        private readonly Dictionary<int, Xe> xref = new Dictionary<int, Xe>();
+        private readonly Dictionary<int, XrefEntry> xref = new Dictionary<int, XrefEntry>();
         private readonly Dictionary<int, ObjStm> stms = new Dictionary<int, ObjStm>();
 
-        private sealed class Xe { public int Type; public long A; public int B; } // 0 livre 1 normal 2 comprimido
+        private sealed class XrefEntry { public int Type; public long A; public int B; } // 0 livre 1 normal 2 comprimido
         private sealed class ObjStm { public byte[] Data; public int[] Nums; public int[] Offs; public int First; }
 
         public PdfFile(byte[] data) : this(data, false) { }
         public PdfFile(byte[] data, bool forceRecover) {
-            D = data;
+            Data = data;
             if (forceRecover) { Recover(); return; }
             try {
                 Load();
@@ -44,31 +44,31 @@ namespace PelroTor {
             return xref.Where(kv => kv.Value.Type == 1).Select(kv => kv.Key).OrderBy(k => k).ToList();
         }
         public long OffsetOf(int num) {
-            Xe e;
+            XrefEntry e;
             return xref.TryGetValue(num, out e) && e.Type == 1 ? e.A : -1;
         }
 
         // Varredura de reconstrução: localiza o próximo "N G obj" a partir de p.
         private int NextObj(int p, out int num, out int gen, out int valueStart) {
             num = 0; gen = 0; valueStart = 0;
-            for (int i = p; i < D.Length - 6; i++) {
-                if (D[i] < '0' || D[i] > '9') continue;
-                if (i > 0 && !(PdfLex.IsWs(D[i - 1]) || PdfLex.IsDelim(D[i - 1]))) continue;
+            for (int i = p; i < Data.Length - 6; i++) {
+                if (Data[i] < '0' || Data[i] > '9') continue;
+                if (i > 0 && !(PdfLex.IsWs(Data[i - 1]) || PdfLex.IsDelim(Data[i - 1]))) continue;
                 int q = i;
                 int ns = q;
-                while (q < D.Length && D[q] >= '0' && D[q] <= '9') q++;
-                if (q - ns > 9 || q >= D.Length || !PdfLex.IsWs(D[q])) continue;
-                int n = int.Parse(PdfLex.L1.GetString(D, ns, q - ns));
-                q = PdfLex.SkipWs(D, q);
+                while (q < Data.Length && Data[q] >= '0' && Data[q] <= '9') q++;
+                if (q - ns > 9 || q >= Data.Length || !PdfLex.IsWs(Data[q])) continue;
+                int n = int.Parse(PdfLex.Latin1.GetString(Data, ns, q - ns));
+                q = PdfLex.SkipWs(Data, q);
                 int gs = q;
-                while (q < D.Length && D[q] >= '0' && D[q] <= '9') q++;
-                if (q == gs || q - gs > 5 || q >= D.Length || !PdfLex.IsWs(D[q])) continue;
-                int g = int.Parse(PdfLex.L1.GetString(D, gs, q - gs));
-                q = PdfLex.SkipWs(D, q);
-                if (!PdfLex.StartsWith(D, q, "obj")) continue;
-                if (q + 3 < D.Length && !PdfLex.IsWs(D[q + 3]) && !PdfLex.IsDelim(D[q + 3])) continue;
+                while (q < Data.Length && Data[q] >= '0' && Data[q] <= '9') q++;
+                if (q == gs || q - gs > 5 || q >= Data.Length || !PdfLex.IsWs(Data[q])) continue;
+                int g = int.Parse(PdfLex.Latin1.GetString(Data, gs, q - gs));
+                q = PdfLex.SkipWs(Data, q);
+                if (!PdfLex.StartsWith(Data, q, "obj")) continue;
+                if (q + 3 < Data.Length && !PdfLex.IsWs(Data[q + 3]) && !PdfLex.IsDelim(Data[q + 3])) continue;
                 num = n; gen = g;
-                valueStart = PdfLex.SkipWs(D, q + 3);
+                valueStart = PdfLex.SkipWs(Data, q + 3);
                 return i;
             }
             return -1;
@@ -82,17 +82,17 @@ namespace PelroTor {
             while (true) {
                 int h = NextObj(p, out num, out gen, out valueStart);
                 if (h < 0) break;
-                xref[num] = new Xe { Type = 1, A = h, B = gen };
+                xref[num] = new XrefEntry { Type = 1, A = h, B = gen };
                 if (num > maxNum) maxNum = num;
                 int vend;
-                try { vend = PdfLex.SkipValue(D, valueStart); } catch (PdfException) { vend = valueStart; }
+                try { vend = PdfLex.SkipValue(Data, valueStart); } catch (PdfException) { vend = valueStart; }
                 p = vend > h ? vend : h + 1;
                 // objeto de fluxo: pular o conteúdo para não misturar "obj" de dentro do binário
-                int q = PdfLex.SkipWs(D, vend);
-                if (PdfLex.StartsWith(D, q, "stream")) {
+                int q = PdfLex.SkipWs(Data, vend);
+                if (PdfLex.StartsWith(Data, q, "stream")) {
                     int streamEnd = -1;
-                    for (int k = q; k + 9 <= D.Length; k++) if (PdfLex.StartsWith(D, k, "endstream")) { streamEnd = k; break; }
-                    p = streamEnd < 0 ? D.Length : streamEnd + 9;
+                    for (int k = q; k + 9 <= Data.Length; k++) if (PdfLex.StartsWith(Data, k, "endstream")) { streamEnd = k; break; }
+                    p = streamEnd < 0 ? Data.Length : streamEnd + 9;
                 }
             }
             if (xref.Count == 0) throw new PdfException("Não consegui ler a estrutura deste PDF (nenhum objeto encontrado).");
@@ -101,18 +101,18 @@ namespace PelroTor {
             int tpos = 0;
             while (true) {
                 int t = -1;
-                for (int i = tpos; i + 7 <= D.Length; i++) if (PdfLex.StartsWith(D, i, "trailer")) { t = i; break; }
+                for (int i = tpos; i + 7 <= Data.Length; i++) if (PdfLex.StartsWith(Data, i, "trailer")) { t = i; break; }
                 if (t < 0) break;
                 tpos = t + 7;
                 try {
-                    List<DictEntry> dict = PdfLex.ParseDict(D, PdfLex.SkipWs(D, tpos));
+                    List<DictEntry> dict = PdfLex.ParseDict(Data, PdfLex.SkipWs(Data, tpos));
                     DictEntry e;
                     if (PdfLex.Find(dict, "Encrypt", out e)) throw new PdfException("Este PDF é protegido por senha/criptografia e não pode ser assinado aqui.");
                     int rn, rg;
-                    if (PdfLex.Find(dict, "Root", out e) && PdfLex.RefNumber(PdfLex.L1.GetString(D, e.VS, e.VE - e.VS), out rn, out rg)) {
+                    if (PdfLex.Find(dict, "Root", out e) && PdfLex.RefNumber(PdfLex.Latin1.GetString(Data, e.ValueStart, e.ValueEnd - e.ValueStart), out rn, out rg)) {
                         RootNum = rn;
-                        InfoRef = PdfLex.Find(dict, "Info", out e) ? PdfLex.L1.GetString(D, e.VS, e.VE - e.VS) : null;
-                        IdText = PdfLex.Find(dict, "ID", out e) ? PdfLex.L1.GetString(D, e.VS, e.VE - e.VS) : null;
+                        InfoRef = PdfLex.Find(dict, "Info", out e) ? PdfLex.Latin1.GetString(Data, e.ValueStart, e.ValueEnd - e.ValueStart) : null;
+                        IdText = PdfLex.Find(dict, "ID", out e) ? PdfLex.Latin1.GetString(Data, e.ValueStart, e.ValueEnd - e.ValueStart) : null;
                     }
                 } catch (IndexOutOfRangeException) {
                 } catch (ArgumentException) {
@@ -127,7 +127,7 @@ namespace PelroTor {
                         if (bf[bs] != '<' || bf[bs + 1] != '<') continue;
                         List<DictEntry> dict = PdfLex.ParseDict(bf, bs);
                         DictEntry e;
-                        if (PdfLex.Find(dict, "Type", out e) && PdfLex.L1.GetString(bf, e.VS, e.VE - e.VS) == "/Catalog") {
+                        if (PdfLex.Find(dict, "Type", out e) && PdfLex.Latin1.GetString(bf, e.ValueStart, e.ValueEnd - e.ValueStart) == "/Catalog") {
                             RootNum = onum;
                             break;
                         }
@@ -139,10 +139,10 @@ namespace PelroTor {
         }
 
         private void Load() {
-            int x = PdfLex.LastIndexOf(D, "startxref");
-            if (x < 0 || x < D.Length - 2048) throw new PdfException("Não achei o final do PDF (startxref).");
+            int x = PdfLex.LastIndexOf(Data, "startxref");
+            if (x < 0 || x < Data.Length - 2048) throw new PdfException("Não achei o final do PDF (startxref).");
             int p = x + 9;
-            LastStartXref = PdfLex.ReadLong(D, ref p);
+            LastStartXref = PdfLex.ReadLong(Data, ref p);
             HashSet<long> seen = new HashSet<long>();
             long next = LastStartXref;
             bool first = true;
@@ -153,32 +153,32 @@ namespace PelroTor {
             if (RootNum <= 0) throw new PdfException("PDF sem catálogo (Root).");
         }
         private long ParseSection(long off, bool newest) {
-            if (off < 0 || off >= D.Length) throw new PdfException("Referência cruzada fora do arquivo.");
-            int p = PdfLex.SkipWs(D, (int)off);
+            if (off < 0 || off >= Data.Length) throw new PdfException("Referência cruzada fora do arquivo.");
+            int p = PdfLex.SkipWs(Data, (int)off);
             List<DictEntry> dict;
-            if (PdfLex.StartsWith(D, p, "xref")) {
+            if (PdfLex.StartsWith(Data, p, "xref")) {
                 p += 4;
                 while (true) {
-                    p = PdfLex.SkipWs(D, p);
-                    if (PdfLex.StartsWith(D, p, "trailer")) { p += 7; break; }
-                    long first = PdfLex.ReadLong(D, ref p);
-                    long count = PdfLex.ReadLong(D, ref p);
+                    p = PdfLex.SkipWs(Data, p);
+                    if (PdfLex.StartsWith(Data, p, "trailer")) { p += 7; break; }
+                    long first = PdfLex.ReadLong(Data, ref p);
+                    long count = PdfLex.ReadLong(Data, ref p);
                     for (long i = 0; i < count; i++) {
-                        long eo = PdfLex.ReadLong(D, ref p);
-                        long en = PdfLex.ReadLong(D, ref p);
-                        p = PdfLex.SkipWs(D, p);
-                        byte f = D[p]; p++;
+                        long eo = PdfLex.ReadLong(Data, ref p);
+                        long en = PdfLex.ReadLong(Data, ref p);
+                        p = PdfLex.SkipWs(Data, p);
+                        byte f = Data[p]; p++;
                         int objNum = (int)(first + i);
                         if (xref.ContainsKey(objNum)) continue; // seção mais nova prevalece
-                        xref[objNum] = f == 'n' ? new Xe { Type = 1, A = eo, B = (int)en } : new Xe { Type = 0 };
+                        xref[objNum] = f == 'n' ? new XrefEntry { Type = 1, A = eo, B = (int)en } : new XrefEntry { Type = 0 };
                     }
                 }
-                p = PdfLex.SkipWs(D, p);
-                dict = PdfLex.ParseDict(D, p);
+                p = PdfLex.SkipWs(Data, p);
+                dict = PdfLex.ParseDict(Data, p);
                 DictEntry e;
                 if (PdfLex.Find(dict, "XRefStm", out e)) {
-                    int xp = e.VS;
-                    long xo = PdfLex.ReadLong(D, ref xp);
+                    int xp = e.ValueStart;
+                    long xo = PdfLex.ReadLong(Data, ref xp);
                     ParseXrefStream(xo); // junto, mas nunca sobrepõe as entradas mais novas
                 }
                 if (newest) LastIsXrefStream = false;
@@ -189,33 +189,33 @@ namespace PelroTor {
             if (newest) ReadTrailer(dict);
             DictEntry prev;
             if (PdfLex.Find(dict, "Prev", out prev)) {
-                int pp = prev.VS;
-                return PdfLex.ReadLong(D, ref pp);
+                int pp = prev.ValueStart;
+                return PdfLex.ReadLong(Data, ref pp);
             }
             return -1;
         }
         private List<DictEntry> ParseXrefStream(long off) {
-            int p = PdfLex.SkipWs(D, (int)off);
-            PdfLex.ReadLong(D, ref p);
-            PdfLex.ReadLong(D, ref p);
-            p = PdfLex.SkipWs(D, p);
-            if (!PdfLex.StartsWith(D, p, "obj")) throw new PdfException("Fluxo de referências inválido.");
-            p = PdfLex.SkipWs(D, p + 3);
-            List<DictEntry> dict = PdfLex.ParseDict(D, p);
-            int dictEnd = PdfLex.SkipValue(D, p);
-            byte[] buf = ReadStream(D, dict, dictEnd);
+            int p = PdfLex.SkipWs(Data, (int)off);
+            PdfLex.ReadLong(Data, ref p);
+            PdfLex.ReadLong(Data, ref p);
+            p = PdfLex.SkipWs(Data, p);
+            if (!PdfLex.StartsWith(Data, p, "obj")) throw new PdfException("Fluxo de referências inválido.");
+            p = PdfLex.SkipWs(Data, p + 3);
+            List<DictEntry> dict = PdfLex.ParseDict(Data, p);
+            int dictEnd = PdfLex.SkipValue(Data, p);
+            byte[] buf = ReadStream(Data, dict, dictEnd);
             DictEntry w;
             if (!PdfLex.Find(dict, "W", out w)) throw new PdfException("Fluxo de referências sem /W.");
-            List<int[]> wa = PdfLex.ParseArray(D, w.VS);
+            List<int[]> wa = PdfLex.ParseArray(Data, w.ValueStart);
             int[] W = new int[3];
-            for (int i = 0; i < 3; i++) { int q = wa[i][0]; W[i] = (int)PdfLex.ReadLong(D, ref q); }
+            for (int i = 0; i < 3; i++) { int q = wa[i][0]; W[i] = (int)PdfLex.ReadLong(Data, ref q); }
             DictEntry sizeE;
             int size = 0;
-            if (PdfLex.Find(dict, "Size", out sizeE)) { int q = sizeE.VS; size = (int)PdfLex.ReadLong(D, ref q); }
+            if (PdfLex.Find(dict, "Size", out sizeE)) { int q = sizeE.ValueStart; size = (int)PdfLex.ReadLong(Data, ref q); }
             List<long> index = new List<long>();
             DictEntry ie;
             if (PdfLex.Find(dict, "Index", out ie)) {
-                foreach (int[] r in PdfLex.ParseArray(D, ie.VS)) { int q = r[0]; index.Add(PdfLex.ReadLong(D, ref q)); }
+                foreach (int[] r in PdfLex.ParseArray(Data, ie.ValueStart)) { int q = r[0]; index.Add(PdfLex.ReadLong(Data, ref q)); }
             } else { index.Add(0); index.Add(size); }
             int recLen = W[0] + W[1] + W[2];
             int pos = 0;
@@ -228,9 +228,9 @@ namespace PelroTor {
                     pos += recLen;
                     int objNum = (int)(index[s] + i);
                     if (xref.ContainsKey(objNum)) continue; // seção mais nova prevalece
-                    if (t == 1) xref[objNum] = new Xe { Type = 1, A = f2, B = (int)g };
-                    else if (t == 2) xref[objNum] = new Xe { Type = 2, A = f2, B = (int)g };
-                    else xref[objNum] = new Xe { Type = 0 };
+                    if (t == 1) xref[objNum] = new XrefEntry { Type = 1, A = f2, B = (int)g };
+                    else if (t == 2) xref[objNum] = new XrefEntry { Type = 2, A = f2, B = (int)g };
+                    else xref[objNum] = new XrefEntry { Type = 0 };
                 }
             }
             return dict;
@@ -245,10 +245,10 @@ namespace PelroTor {
             if (PdfLex.Find(t, "Encrypt", out e)) throw new PdfException("Este PDF é protegido por senha/criptografia e não pode ser assinado aqui.");
             if (!PdfLex.Find(t, "Root", out e)) throw new PdfException("PDF sem catálogo (Root).");
             int g;
-            if (!PdfLex.RefNumber(PdfLex.L1.GetString(D, e.VS, e.VE - e.VS), out RootNum, out g)) throw new PdfException("Root inválido.");
-            if (PdfLex.Find(t, "Info", out e)) InfoRef = PdfLex.L1.GetString(D, e.VS, e.VE - e.VS);
-            if (PdfLex.Find(t, "ID", out e)) IdText = PdfLex.L1.GetString(D, e.VS, e.VE - e.VS);
-            if (PdfLex.Find(t, "Size", out e)) { int q = e.VS; Size = (int)PdfLex.ReadLong(D, ref q); }
+            if (!PdfLex.RefNumber(PdfLex.Latin1.GetString(Data, e.ValueStart, e.ValueEnd - e.ValueStart), out RootNum, out g)) throw new PdfException("Root inválido.");
+            if (PdfLex.Find(t, "Info", out e)) InfoRef = PdfLex.Latin1.GetString(Data, e.ValueStart, e.ValueEnd - e.ValueStart);
+            if (PdfLex.Find(t, "ID", out e)) IdText = PdfLex.Latin1.GetString(Data, e.ValueStart, e.ValueEnd - e.ValueStart);
+            if (PdfLex.Find(t, "Size", out e)) { int q = e.ValueStart; Size = (int)PdfLex.ReadLong(Data, ref q); }
             foreach (int k in xref.Keys) if (k + 1 > Size) Size = k + 1;
         }
         private byte[] ReadStream(byte[] buf, List<DictEntry> dict, int dictEnd) {
@@ -260,12 +260,12 @@ namespace PelroTor {
             int len = -1;
             DictEntry l;
             if (PdfLex.Find(dict, "Length", out l)) {
-                string v = PdfLex.L1.GetString(buf, l.VS, l.VE - l.VS);
+                string v = PdfLex.Latin1.GetString(buf, l.ValueStart, l.ValueEnd - l.ValueStart);
                 int lonum, lgen;
                 if (PdfLex.RefNumber(v, out lonum, out lgen)) {
                     byte[] bf; int bs, be;
                     if (TryGetObj(lonum, out bf, out bs, out be)) { int q = bs; len = (int)PdfLex.ReadLong(bf, ref q); }
-                } else { int q = l.VS; len = (int)PdfLex.ReadLong(buf, ref q); }
+                } else { int q = l.ValueStart; len = (int)PdfLex.ReadLong(buf, ref q); }
             }
             if (len < 0 || p + len > buf.Length || !PdfLex.StartsWith(buf, PdfLex.SkipWs(buf, p + len), "endstream")) {
                 int end = -1;
@@ -279,18 +279,18 @@ namespace PelroTor {
             if (!PdfLex.Find(dict, "Filter", out f)) {
                 byte[] copia = new byte[len]; Array.Copy(buf, p, copia, 0, len); return copia;
             }
-            string filtro = PdfLex.L1.GetString(buf, f.VS, f.VE - f.VS);
+            string filtro = PdfLex.Latin1.GetString(buf, f.ValueStart, f.ValueEnd - f.ValueStart);
             // aceita "/FlateDecode" e "[ /FlateDecode ]"
             if (filtro.IndexOf("FlateDecode", StringComparison.Ordinal) < 0 || filtro.Replace("/FlateDecode", "").Replace("[", "").Replace("]", "").Trim().Length > 0)
                 throw new PdfException("Este PDF usa uma compressão que o Assinador ainda não lê.");
             byte[] raw = PdfLex.Inflate(buf, p, len);
             DictEntry de;
-            if (PdfLex.Find(dict, "DecodeParms", out de) && buf[de.VS] == '<') {
-                List<DictEntry> parms = PdfLex.ParseDict(buf, de.VS);
+            if (PdfLex.Find(dict, "DecodeParms", out de) && buf[de.ValueStart] == '<') {
+                List<DictEntry> parms = PdfLex.ParseDict(buf, de.ValueStart);
                 DictEntry pred, cols;
                 int predictor = 1, columns = 1;
-                if (PdfLex.Find(parms, "Predictor", out pred)) { int q = pred.VS; predictor = (int)PdfLex.ReadLong(buf, ref q); }
-                if (PdfLex.Find(parms, "Columns", out cols)) { int q = cols.VS; columns = (int)PdfLex.ReadLong(buf, ref q); }
+                if (PdfLex.Find(parms, "Predictor", out pred)) { int q = pred.ValueStart; predictor = (int)PdfLex.ReadLong(buf, ref q); }
+                if (PdfLex.Find(parms, "Columns", out cols)) { int q = cols.ValueStart; columns = (int)PdfLex.ReadLong(buf, ref q); }
                 raw = PdfLex.Unpredict(raw, columns, predictor);
             }
             return raw;
@@ -298,23 +298,23 @@ namespace PelroTor {
         private ObjStm GetObjStm(int num) {
             ObjStm cached;
             if (stms.TryGetValue(num, out cached)) return cached;
-            Xe e;
+            XrefEntry e;
             if (!xref.TryGetValue(num, out e) || e.Type != 1) throw new PdfException("Fluxo de objetos não encontrado.");
-            int p = PdfLex.SkipWs(D, (int)e.A);
-            PdfLex.ReadLong(D, ref p);
-            PdfLex.ReadLong(D, ref p);
-            p = PdfLex.SkipWs(D, p);
-            if (!PdfLex.StartsWith(D, p, "obj")) throw new PdfException("Fluxo de objetos inválido.");
-            p = PdfLex.SkipWs(D, p + 3);
-            List<DictEntry> dict = PdfLex.ParseDict(D, p);
-            int dictEnd = PdfLex.SkipValue(D, p);
-            byte[] data = ReadStream(D, dict, dictEnd);
+            int p = PdfLex.SkipWs(Data, (int)e.A);
+            PdfLex.ReadLong(Data, ref p);
+            PdfLex.ReadLong(Data, ref p);
+            p = PdfLex.SkipWs(Data, p);
+            if (!PdfLex.StartsWith(Data, p, "obj")) throw new PdfException("Fluxo de objetos inválido.");
+            p = PdfLex.SkipWs(Data, p + 3);
+            List<DictEntry> dict = PdfLex.ParseDict(Data, p);
+            int dictEnd = PdfLex.SkipValue(Data, p);
+            byte[] data = ReadStream(Data, dict, dictEnd);
             DictEntry n, first;
             if (!PdfLex.Find(dict, "N", out n) || !PdfLex.Find(dict, "First", out first)) throw new PdfException("Fluxo de objetos incompleto.");
-            int q = n.VS;
-            int count = (int)PdfLex.ReadLong(D, ref q);
-            q = first.VS;
-            int firstOff = (int)PdfLex.ReadLong(D, ref q);
+            int q = n.ValueStart;
+            int count = (int)PdfLex.ReadLong(Data, ref q);
+            q = first.ValueStart;
+            int firstOff = (int)PdfLex.ReadLong(Data, ref q);
             ObjStm os = new ObjStm { Data = data, First = firstOff, Nums = new int[count], Offs = new int[count] };
             int qq = 0;
             for (int i = 0; i < count; i++) {
@@ -326,18 +326,18 @@ namespace PelroTor {
         }
         public bool TryGetObj(int num, out byte[] buf, out int s, out int e) {
             buf = null; s = 0; e = 0;
-            Xe x;
+            XrefEntry x;
             if (!xref.TryGetValue(num, out x) || x.Type == 0) return false;
             if (x.Type == 1) {
-                int q = PdfLex.SkipWs(D, (int)x.A);
-                long got = PdfLex.ReadLong(D, ref q);
+                int q = PdfLex.SkipWs(Data, (int)x.A);
+                long got = PdfLex.ReadLong(Data, ref q);
                 if (got != num) throw new PdfException("Tabela de referências do PDF não confere com o conteúdo.");
-                PdfLex.ReadLong(D, ref q);
-                q = PdfLex.SkipWs(D, q);
-                if (!PdfLex.StartsWith(D, q, "obj")) throw new PdfException("Objeto PDF inválido.");
-                s = PdfLex.SkipWs(D, q + 3);
-                e = PdfLex.SkipValue(D, s);
-                buf = D;
+                PdfLex.ReadLong(Data, ref q);
+                q = PdfLex.SkipWs(Data, q);
+                if (!PdfLex.StartsWith(Data, q, "obj")) throw new PdfException("Objeto PDF inválido.");
+                s = PdfLex.SkipWs(Data, q + 3);
+                e = PdfLex.SkipValue(Data, s);
+                buf = Data;
                 return true;
             } else {
                 ObjStm os = GetObjStm((int)x.A);
@@ -356,11 +356,11 @@ namespace PelroTor {
         public string GetObjText(int num) {
             byte[] buf; int s, e;
             if (!TryGetObj(num, out buf, out s, out e)) throw new PdfException("Objeto " + num + " não encontrado no PDF.");
-            return PdfLex.L1.GetString(buf, s, e - s);
+            return PdfLex.Latin1.GetString(buf, s, e - s);
         }
         // Objetos compactados em fluxo de objetos têm sempre geração 0.
         public int GenOf(int num) {
-            Xe x;
+            XrefEntry x;
             return xref.TryGetValue(num, out x) && x.Type == 1 ? x.B : 0;
         }
     }

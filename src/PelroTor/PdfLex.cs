@@ -4,7 +4,7 @@ using System.Text;
 
 namespace PelroTor {
     internal static class PdfLex {
-        public static readonly Encoding L1 = Encoding.GetEncoding(28591);
+        public static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
 
         public static bool IsWs(byte c) { return c == 0 || c == 9 || c == 10 || c == 12 || c == 13 || c == 32; }
         public static bool IsDelim(byte c) {
@@ -87,10 +87,10 @@ namespace PelroTor {
                 if (b[p] == '>' && b[p + 1] == '>') break;
                 if (b[p] != '/') throw new PdfException("Chave inválida no dicionário PDF.");
                 int e = TokenEnd(b, p + 1);
-                string key = L1.GetString(b, p + 1, e - p - 1);
+                string key = Latin1.GetString(b, p + 1, e - p - 1);
                 int vs = SkipWs(b, e);
                 int ve = SkipValue(b, vs);
-                list.Add(new DictEntry { Key = key, VS = vs, VE = ve });
+                list.Add(new DictEntry { Key = key, ValueStart = vs, ValueEnd = ve });
                 p = ve;
             }
             return list;
@@ -117,7 +117,7 @@ namespace PelroTor {
             int s = p;
             while (p < b.Length && b[p] >= '0' && b[p] <= '9') p++;
             if (p == s) throw new PdfException("Número esperado no PDF.");
-            return long.Parse(L1.GetString(b, s, p - s));
+            return long.Parse(Latin1.GetString(b, s, p - s));
         }
         public static bool StartsWith(byte[] b, int p, string w) {
             if (p + w.Length > b.Length) return false;

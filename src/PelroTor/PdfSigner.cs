@@ -28,14 +28,14 @@ namespace PelroTor
         // acrescentada no fim)
         static string PatchDict(string dict, string key, Func<string, string> fn)
         {
-            var buf = PdfLex.L1.GetBytes(dict);
+            var buf = PdfLex.Latin1.GetBytes(dict);
             int p = PdfLex.SkipWs(buf, 0);
             var entries = PdfLex.ParseDict(buf, p);
             var sb = new StringBuilder("<<");
             bool done = false;
             foreach (var e in entries)
             {
-                string v = PdfLex.L1.GetString(buf, e.VS, e.VE - e.VS);
+                string v = PdfLex.Latin1.GetString(buf, e.ValueStart, e.ValueEnd - e.ValueStart);
                 if (e.Key == key) { v = fn(v); done = true; }
                 sb.Append(" /" + e.Key + " " + v);
             }
@@ -59,28 +59,28 @@ namespace PelroTor
             for (int depth = 0; depth < 32; depth++)
             {
                 string t = pdf.GetObjText(pagesRef);
-                byte[] buf = PdfLex.L1.GetBytes(t);
+                byte[] buf = PdfLex.Latin1.GetBytes(t);
                 int p = PdfLex.SkipWs(buf, 0);
                 var entries = PdfLex.ParseDict(buf, p);
                 if (!PdfLex.Find(entries, "Kids", out DictEntry kids)) return pagesRef; // já é página-folha
-                string kText = PdfLex.L1.GetString(buf, kids.VS, kids.VE - kids.VS);
+                string kText = PdfLex.Latin1.GetString(buf, kids.ValueStart, kids.ValueEnd - kids.ValueStart);
                 if (PdfLex.RefNumber(kText, out int kidRef, out _))
                 {
                     string kArr = pdf.GetObjText(kidRef);
-                    byte[] kBuf = PdfLex.L1.GetBytes(kArr);
+                    byte[] kBuf = PdfLex.Latin1.GetBytes(kArr);
                     kText = kArr; buf = kBuf;
                     var first = PdfLex.ParseArray(buf, PdfLex.SkipWs(buf, 0));
                     if (first.Count == 0) throw new PdfException("PDF sem páginas.");
-                    if (!PdfLex.RefNumber(PdfLex.L1.GetString(buf, first[0][0], first[0][1] - first[0][0]), out int pg, out _))
+                    if (!PdfLex.RefNumber(PdfLex.Latin1.GetString(buf, first[0][0], first[0][1] - first[0][0]), out int pg, out _))
                         throw new PdfException("Página inválida.");
                     pagesRef = pg;
                 }
                 else
                 {
-                    byte[] aBuf = PdfLex.L1.GetBytes(kText);
+                    byte[] aBuf = PdfLex.Latin1.GetBytes(kText);
                     var first = PdfLex.ParseArray(aBuf, 0);
                     if (first.Count == 0) throw new PdfException("PDF sem páginas.");
-                    if (!PdfLex.RefNumber(PdfLex.L1.GetString(aBuf, first[0][0], first[0][1] - first[0][0]), out int pg, out _))
+                    if (!PdfLex.RefNumber(PdfLex.Latin1.GetString(aBuf, first[0][0], first[0][1] - first[0][0]), out int pg, out _))
                         throw new PdfException("Página inválida.");
                     pagesRef = pg;
                 }
@@ -90,10 +90,10 @@ namespace PelroTor
 
         static int PagesRef(string rootText)
         {
-            byte[] buf = PdfLex.L1.GetBytes(rootText);
+            byte[] buf = PdfLex.Latin1.GetBytes(rootText);
             var entries = PdfLex.ParseDict(buf, PdfLex.SkipWs(buf, 0));
             if (!PdfLex.Find(entries, "Pages", out DictEntry pgs)
-                || !PdfLex.RefNumber(PdfLex.L1.GetString(buf, pgs.VS, pgs.VE - pgs.VS), out int pagesRef, out _))
+                || !PdfLex.RefNumber(PdfLex.Latin1.GetString(buf, pgs.ValueStart, pgs.ValueEnd - pgs.ValueStart), out int pagesRef, out _))
                 throw new PdfException("PDF sem árvore de páginas.");
             return pagesRef;
         }
@@ -258,7 +258,7 @@ namespace PelroTor
 
             // Raiz e AcroForm
             string rootText = pdf.GetObjText(pdf.RootNum);
-            byte[] rBuf = PdfLex.L1.GetBytes(rootText);
+            byte[] rBuf = PdfLex.Latin1.GetBytes(rootText);
             var rEntries = PdfLex.ParseDict(rBuf, PdfLex.SkipWs(rBuf, 0));
             Func<string, string> patchFields = v =>
             {
@@ -275,7 +275,7 @@ namespace PelroTor
                     newRootText = PatchDict(rootText, "AcroForm", v => "<< /Fields [ " + fieldsAdd + " ] /SigFlags 3 >>");
                 else
                 {
-                    string acroTxt = PdfLex.L1.GetString(rBuf, acroE.VS, acroE.VE - acroE.VS);
+                    string acroTxt = PdfLex.Latin1.GetString(rBuf, acroE.ValueStart, acroE.ValueEnd - acroE.ValueStart);
                     if (PdfLex.RefNumber(acroTxt, out int acroRef, out _))
                         put(acroRef, patchAcro(pdf.GetObjText(acroRef).Trim()));
                     else
@@ -449,7 +449,7 @@ namespace PelroTor
             outMs.Write(input, 0, input.Length);
             byte[] nl = { 0x0A }; outMs.Write(nl, 0, 1);
             var offsets = new Dictionary<int, long>();
-            foreach (var o in append) { offsets[o.Key] = outMs.Position; byte[] body = PdfLex.L1.GetBytes(o.Key + " " + pdf.GenOf(o.Key) + " obj\n"), mid = PdfLex.L1.GetBytes(o.Value), tail = PdfLex.L1.GetBytes("\nendobj\n"); outMs.Write(body, 0, body.Length); outMs.Write(mid, 0, mid.Length); outMs.Write(tail, 0, tail.Length); }
+            foreach (var o in append) { offsets[o.Key] = outMs.Position; byte[] body = PdfLex.Latin1.GetBytes(o.Key + " " + pdf.GenOf(o.Key) + " obj\n"), mid = PdfLex.Latin1.GetBytes(o.Value), tail = PdfLex.Latin1.GetBytes("\nendobj\n"); outMs.Write(body, 0, body.Length); outMs.Write(mid, 0, mid.Length); outMs.Write(tail, 0, tail.Length); }
 
             long xrefPos = outMs.Position;
             // No recuperado, os objetos do documento original também ganham entrada na xref nova
@@ -474,7 +474,7 @@ namespace PelroTor
                 if (pdf.Recovered) xr.Append("0 1\n0000000000 65535 f \n");
                 foreach (int k in allNums) xr.Append(k + " 1\n" + offsets[k].ToString("0000000000") + " " + pdf.GenOf(k).ToString("00000") + " n \n");
                 xr.Append("trailer\n<<\n/Size " + newSize + "\n" + trBuf + ">>\nstartxref\n" + xrefPos + "\n%%EOF\n");
-                byte[] xb = PdfLex.L1.GetBytes(xr.ToString());
+                byte[] xb = PdfLex.Latin1.GetBytes(xr.ToString());
                 outMs.Write(xb, 0, xb.Length);
             }
             else
@@ -495,8 +495,8 @@ namespace PelroTor
                 byte[] xrBytes = xrData.ToArray();
                 string head = XR + " 0 obj\n<< /Type /XRef /Size " + newSize + " /W [1 4 2] /Index [" + index.ToString().Trim() + "]\n"
                     + trBuf + "/Length " + xrBytes.Length + " >>\nstream\n";
-                byte[] headB = PdfLex.L1.GetBytes(head);
-                byte[] tailB = PdfLex.L1.GetBytes("\nendstream\nendobj\nstartxref\n" + xrefPos + "\n%%EOF\n");
+                byte[] headB = PdfLex.Latin1.GetBytes(head);
+                byte[] tailB = PdfLex.Latin1.GetBytes("\nendstream\nendobj\nstartxref\n" + xrefPos + "\n%%EOF\n");
                 outMs.Write(headB, 0, headB.Length);
                 outMs.Write(xrBytes, 0, xrBytes.Length);
                 outMs.Write(tailB, 0, tailB.Length);
@@ -510,7 +510,7 @@ namespace PelroTor
             int brAt = IndexOf(outPdf, "/ByteRange [0 0000000000", from);
             if (brAt < 0) throw new PdfException("Marcador /ByteRange não encontrado.");
             string br = "/ByteRange [0 " + beginC.ToString("0000000000") + " " + endC.ToString("0000000000") + " " + (outPdf.Length - endC).ToString("0000000000") + "]";
-            byte[] brB = PdfLex.L1.GetBytes(br); Buffer.BlockCopy(brB, 0, outPdf, brAt, brB.Length);
+            byte[] brB = PdfLex.Latin1.GetBytes(br); Buffer.BlockCopy(brB, 0, outPdf, brAt, brB.Length);
 
             byte[] digest;
             using (var hsh = SHA256.Create())

@@ -65,7 +65,7 @@ namespace PelroTor
         {
             DictEntry e;
             if (!PdfLex.Find(d, key, out e)) return null;
-            return PdfLex.L1.GetString(b, e.VS, e.VE - e.VS);
+            return PdfLex.Latin1.GetString(b, e.ValueStart, e.ValueEnd - e.ValueStart);
         }
 
         // Page tree — MediaBox, CropBox and Rotate are inherited down the tree.
@@ -74,7 +74,7 @@ namespace PelroTor
         {
             if (depth > 40 || !seen.Add(num)) return;
             string body = pdf.GetObjText(num);
-            byte[] b = PdfLex.L1.GetBytes(body);
+            byte[] b = PdfLex.Latin1.GetBytes(body);
             int i = PdfLex.SkipWs(b, 0);
             List<DictEntry> d = PdfLex.ParseDict(b, i);
 
@@ -104,11 +104,11 @@ namespace PelroTor
             }
 
             string arr = Resolve(pdf, kids);
-            byte[] ab = PdfLex.L1.GetBytes(arr);
+            byte[] ab = PdfLex.Latin1.GetBytes(arr);
             foreach (int[] s in PdfLex.ParseArray(ab, PdfLex.SkipWs(ab, 0)))
             {
                 int kn, gg;
-                string tok = PdfLex.L1.GetString(ab, s[0], s[1] - s[0]);
+                string tok = PdfLex.Latin1.GetString(ab, s[0], s[1] - s[0]);
                 if (PdfLex.RefNumber(tok, out kn, out gg))
                     Walk(pdf, kn, mbox, cbox, ro, list, depth + 1, seen);
             }
@@ -117,7 +117,7 @@ namespace PelroTor
         public static List<PageGeo> ListPages(PdfFile pdf)
         {
             string rootBody = pdf.GetObjText(pdf.RootNum);
-            byte[] rb = PdfLex.L1.GetBytes(rootBody);
+            byte[] rb = PdfLex.Latin1.GetBytes(rootBody);
             List<DictEntry> rd = PdfLex.ParseDict(rb, PdfLex.SkipWs(rb, 0));
             string pagesRef = Get(rb, rd, "Pages");
             int n, g;
@@ -397,7 +397,7 @@ namespace PelroTor
                 return ms.ToArray();
             }
         }
-        private static string Latin(byte[] b) { return PdfLex.L1.GetString(b); }
+        private static string Latin(byte[] b) { return PdfLex.Latin1.GetString(b); }
 
         // Image dictionaries for the logo and its alpha mask. The verification
         // URL is real PDF text, so it can be selected and copied.
@@ -435,7 +435,7 @@ namespace PelroTor
         {
             return "<< /Type /XObject /Subtype /Form /BBox [0 0 " + Num(w) + " " + Num(h) + "] " +
                 MatrixFor(rot) + "/Resources << /Font << /F1 " + fontNum + " 0 R /F2 " + fontBoldNum +
-                " 0 R >> /XObject << /Im2 " + logoNum + " 0 R >> >> /Length " + PdfLex.L1.GetByteCount(content) +
+                " 0 R >> /XObject << /Im2 " + logoNum + " 0 R >> >> /Length " + PdfLex.Latin1.GetByteCount(content) +
                 " >>\nstream\n" + content + "\nendstream";
         }
 

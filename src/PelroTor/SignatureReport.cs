@@ -17,7 +17,7 @@ namespace PelroTor {
         System.Text.RegularExpressions.RegexOptions.Compiled);
 
     public static int Count(byte[] pdf) {
-      string text = PdfLex.L1.GetString(pdf);
+      string text = PdfLex.Latin1.GetString(pdf);
       return ByteRange.Matches(text).Count;
     }
 
@@ -76,7 +76,7 @@ namespace PelroTor {
     }
 
     public static List<SigInfo> Read(byte[] pdf) {
-      string text = PdfLex.L1.GetString(pdf);
+      string text = PdfLex.Latin1.GetString(pdf);
       List<SigInfo> result = new List<SigInfo>();
       int number = 0;
       foreach (System.Text.RegularExpressions.Match m in ByteRange.Matches(text)) {
@@ -289,12 +289,12 @@ namespace PelroTor {
         objs.Add(SignatureSheet.StreamObject(contents[i]));
       }
       System.IO.MemoryStream outp = new System.IO.MemoryStream();
-      byte[] head = PdfLex.L1.GetBytes("%PDF-1.7\n%âãÏÓ\n");
+      byte[] head = PdfLex.Latin1.GetBytes("%PDF-1.7\n%âãÏÓ\n");
       outp.Write(head, 0, head.Length);
       long[] offsets = new long[objs.Count];
       for (int i = 1; i < objs.Count; i++) {
         offsets[i] = outp.Position;
-        byte[] header = PdfLex.L1.GetBytes(i + " 0 obj\n" + objs[i] + "\nendobj\n");
+        byte[] header = PdfLex.Latin1.GetBytes(i + " 0 obj\n" + objs[i] + "\nendobj\n");
         outp.Write(header, 0, header.Length);
       }
       long xref = outp.Position;
@@ -302,7 +302,7 @@ namespace PelroTor {
       for (int i = 1; i < objs.Count; i++)
         xr.Append(offsets[i].ToString("0000000000") + " 00000 n \n");
       xr.Append("trailer\n<< /Size " + objs.Count + " /Root 1 0 R >>\nstartxref\n" + xref + "\n%%EOF\n");
-      byte[] t = PdfLex.L1.GetBytes(xr.ToString());
+      byte[] t = PdfLex.Latin1.GetBytes(xr.ToString());
       outp.Write(t, 0, t.Length);
       return outp.ToArray();
     }

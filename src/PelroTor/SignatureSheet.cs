@@ -198,7 +198,7 @@ namespace PelroTor
 
         public static string StreamObject(string content)
         {
-            return "<< /Length " + PdfLex.L1.GetByteCount(content) + " >>\nstream\n" + content + "\nendstream";
+            return "<< /Length " + PdfLex.Latin1.GetByteCount(content) + " >>\nstream\n" + content + "\nendstream";
         }
 
         internal static string FormatDoc(string digits)

@@ -14,7 +14,7 @@ namespace PelroTor.Tests
             byte[] report = SignatureReport.Build(signed, "contrato_assinado.pdf", "1.4.0");
 
             Assert.Single(Seal.ListPages(new PdfFile(report)));
-            string text = PdfLex.L1.GetString(report);
+            string text = PdfLex.Latin1.GetString(report);
             Assert.Contains("(FULANA DE TESTE)", text);
             Assert.Contains("(confere com o documento", text);
             Assert.DoesNotContain("NÃO CONFERE", text);
@@ -22,8 +22,8 @@ namespace PelroTor.Tests
 
             // Um byte assinado mudado depois: o relatório diz que não confere.
             byte[] changed = (byte[])signed.Clone();
-            changed[PdfLex.L1.GetString(changed).IndexOf("(Pagina 1)", System.StringComparison.Ordinal) + 7] = (byte)'7';
-            string broken = PdfLex.L1.GetString(SignatureReport.Build(changed, "contrato_assinado.pdf", "1.4.0"));
+            changed[PdfLex.Latin1.GetString(changed).IndexOf("(Pagina 1)", System.StringComparison.Ordinal) + 7] = (byte)'7';
+            string broken = PdfLex.Latin1.GetString(SignatureReport.Build(changed, "contrato_assinado.pdf", "1.4.0"));
             Assert.Contains("(NÃO CONFERE:", broken);
             Assert.DoesNotContain("confere com o documento", broken);
         }

@@ -113,7 +113,7 @@ namespace PelroTor.Tests
 
             // Um byte assinado mudado depois: a assinatura não confere mais.
             byte[] changed = (byte[])withSheet.Clone();
-            int at = PdfLex.L1.GetString(changed).IndexOf("(Pagina 1)", StringComparison.Ordinal);
+            int at = PdfLex.Latin1.GetString(changed).IndexOf("(Pagina 1)", StringComparison.Ordinal);
             changed[at + 7] = (byte)'7';
             List<SigInfo> broken = SignatureReader.Read(changed);
             Assert.Equal(2, broken.Count);
@@ -124,11 +124,11 @@ namespace PelroTor.Tests
         public void PdfFileRules()
         {
             // Offsets trocados na xref (cada um aponta outro objeto): o recuperador remonta a estrutura.
-            string plain = PdfLex.L1.GetString(TestPdf.Plain(2));
+            string plain = PdfLex.Latin1.GetString(TestPdf.Plain(2));
             var offsets = Regex.Matches(plain, @"(\d{10}) 00000 n").Cast<Match>().Select(m => m.Groups[1].Value).ToList();
             int k = 0;
             string swapped = Regex.Replace(plain, @"(\d{10}) 00000 n", m => offsets[offsets.Count - 1 - k++] + " 00000 n");
-            byte[] recovered = Sign(PdfLex.L1.GetBytes(swapped), Place(1, 0.5, 0.8, 200, 54), Sheet(false));
+            byte[] recovered = Sign(PdfLex.Latin1.GetBytes(swapped), Place(1, 0.5, 0.8, 200, 54), Sheet(false));
             AssertValid(recovered, 1);
 
             // Xref em fluxo e objetos comprimidos: a seção nova também é um fluxo.
@@ -138,8 +138,8 @@ namespace PelroTor.Tests
             Assert.True(reread.LastIsXrefStream);
             Assert.Equal(2, Seal.ListPages(reread).Count);
 
-            string encrypted = PdfLex.L1.GetString(TestPdf.Plain(1)).Replace("/Root 1 0 R >>", "/Root 1 0 R /Encrypt 9 0 R >>");
-            var locked = Assert.Throws<PdfException>(() => Sign(PdfLex.L1.GetBytes(encrypted), null, Sheet(false)));
+            string encrypted = PdfLex.Latin1.GetString(TestPdf.Plain(1)).Replace("/Root 1 0 R >>", "/Root 1 0 R /Encrypt 9 0 R >>");
+            var locked = Assert.Throws<PdfException>(() => Sign(PdfLex.Latin1.GetBytes(encrypted), null, Sheet(false)));
             Assert.StartsWith("Este PDF é protegido", locked.Message);
 
             var notPdf = Assert.Throws<PdfException>(() => Sign(Encoding.ASCII.GetBytes("isto não é um PDF"), null, Sheet(false)));

@@ -22,8 +22,8 @@ namespace PelroTor.Tests
         public static X509Certificate2 CertNamed(string cn)
         {
             byte[] der = Cert().RawData;
-            string text = PdfLex.L1.GetString(der).Replace("FULANA DE TESTE:12345678909", cn);
-            return new X509Certificate2(PdfLex.L1.GetBytes(text));
+            string text = PdfLex.Latin1.GetString(der).Replace("FULANA DE TESTE:12345678909", cn);
+            return new X509Certificate2(PdfLex.Latin1.GetBytes(text));
         }
 
         // Um PDF simples, com xref clássica, de N páginas A4.
@@ -102,7 +102,7 @@ namespace PelroTor.Tests
 
         static void Write(Stream s, string text)
         {
-            byte[] b = PdfLex.L1.GetBytes(text);
+            byte[] b = PdfLex.Latin1.GetBytes(text);
             s.Write(b, 0, b.Length);
         }
 
