@@ -145,14 +145,14 @@ namespace PelroTor
             var pdf = new PdfFile(input, forceRecover);
             DateTime now = DateTime.UtcNow;
             int n = pdf.Size;
-            int SIG = n++;
-            int WF = into != null ? into.Num : n++;
-            string WFref = WF + " 0 R";
+            int sigNum = n++;
+            int widgetNum = into != null ? into.Num : n++;
+            string widgetRef = widgetNum + " 0 R";
             PageGeo pg = null;
             double minX = 0, minY = 0, maxX = 0, maxY = 0, wRect = 0, hRect = 0;
-            string s4Mode = Environment.GetEnvironmentVariable("S4U_LINKMODE") ?? "stamp";
+            string linkMode = Environment.GetEnvironmentVariable("S4U_LINKMODE") ?? "stamp";
             // Selo: fontes, logo, máscara, AP da assinatura, link, anotação da faixa e AP da faixa
-            int FNT0 = 0, FNTB = 0, LogoImg = 0, LogoSMask = 0, AP = 0, LinkS = 0, UrlS = 0, LinkB = 0;
+            int fontNum = 0, fontBoldNum = 0, logoNum = 0, logoMaskNum = 0, apNum = 0, linkNum = 0, stripNum = 0, stripApNum = 0;
             if (into != null)
             {
                 var pgs0 = Seal.ListPages(pdf);
@@ -161,8 +161,8 @@ namespace PelroTor
                 minX = into.X1; minY = into.Y1; maxX = into.X2; maxY = into.Y2;
                 bool rot0 = pg.Rot == 90 || pg.Rot == 270;
                 wRect = rot0 ? maxY - minY : maxX - minX; hRect = rot0 ? maxX - minX : maxY - minY;
-                FNT0 = n++; FNTB = n++; LogoImg = n++; LogoSMask = n++; AP = n++;
-                LinkS = n++; UrlS = n++; LinkB = n++;
+                fontNum = n++; fontBoldNum = n++; logoNum = n++; logoMaskNum = n++; apNum = n++;
+                linkNum = n++; stripNum = n++; stripApNum = n++;
             }
             else if (seal != null)
             {
@@ -170,8 +170,8 @@ namespace PelroTor
                 pg = pgs0[Math.Min(Math.Max(seal.Page, 1), pgs0.Count) - 1];
                 Seal.RectFor(pg, seal, out minX, out minY, out maxX, out maxY, out wRect, out hRect);
                 if (wRect < 20 || hRect < 8) throw new PdfException("A área escolhida para o selo é pequena demais.");
-                FNT0 = n++; FNTB = n++; LogoImg = n++; LogoSMask = n++; AP = n++;
-                LinkS = n++; UrlS = n++; LinkB = n++;
+                fontNum = n++; fontBoldNum = n++; logoNum = n++; logoMaskNum = n++; apNum = n++;
+                linkNum = n++; stripNum = n++; stripApNum = n++;
             }
             double splitV = 0; string topRect = "[0 0 0 0]", botRect = "[0 0 0 0]";
             if (pg != null)
@@ -199,16 +199,16 @@ namespace PelroTor
                 }
             }
             // Campos novos do AcroForm: o widget da assinatura, o botão (modo btn) e as reservas
-            string fieldsAdd = ((into == null ? WFref + " " : "")
-                + (s4Mode == "btn" && into == null && UrlS > 0 ? UrlS + " 0 R " : "")
+            string fieldsAdd = ((into == null ? widgetRef + " " : "")
+                + (linkMode == "btn" && into == null && stripNum > 0 ? stripNum + " 0 R " : "")
                 + string.Join(" ", planN.Select(pp => pp.Num + " 0 R"))).Trim();
 
             // === Folha de assinatura: a página acrescentada ao fim do documento ===
             bool sheetOn = sheet != null && sheet.Enabled;
             if (sheet != null) { sheet.Added = false; sheet.SkippedReason = null; }
-            int SP0 = 0, fAP = 0, fFNTR = 0, fFNTB = 0, fLogo = 0, fSMask = 0; int footRootRef = 0; int fpageCount = 0;
+            int sheetPageNum = 0, sheetContentNum = 0, sheetFontNum = 0, sheetFontBoldNum = 0, sheetLogoNum = 0, sheetLogoMaskNum = 0; int footRootRef = 0; int fpageCount = 0;
             List<PageGeo> footPages = null;
-            var fhNum = new List<int>(); var fhAP = new List<int>(); // rodapé: annot/AP por página
+            var footNums = new List<int>(); var footApNums = new List<int>(); // rodapé: annot/AP por página
             if (sheetOn && SignatureSheet.HasSheet(input)) { sheetOn = false; sheet.SkippedReason = "o documento já tem a folha de assinatura do GALVENIA"; }
             // Acrescentar uma página a um documento já assinado invalidaria a assinatura anterior
             else if (sheetOn && !sheet.AllowOnSigned && IndexOf(input, "/ByteRange", 0) >= 0)
@@ -219,11 +219,11 @@ namespace PelroTor
                 {
                     footRootRef = PagesRef(pdf.GetObjText(pdf.RootNum));
                     fpageCount = Seal.ListPages(pdf).Count;
-                    SP0 = n++; fAP = n++; fFNTR = n++; fFNTB = n++; fLogo = n++; fSMask = n++;
+                    sheetPageNum = n++; sheetContentNum = n++; sheetFontNum = n++; sheetFontBoldNum = n++; sheetLogoNum = n++; sheetLogoMaskNum = n++;
                     if (pg != null && into == null && IndexOf(input, "/NM (S4UFooter)", 0) < 0 && IndexOf(input, "/verificar?c=S4U-", 0) < 0)
                     {
                         footPages = Seal.ListPages(pdf);
-                        foreach (PageGeo fpg in footPages) { fhNum.Add(n++); fhAP.Add(n++); }
+                        foreach (PageGeo fpg in footPages) { footNums.Add(n++); footApNums.Add(n++); }
                     }
                 }
                 catch (Exception) { sheetOn = false; sheet.SkippedReason = "não consegui ler a estrutura de páginas deste PDF"; }
@@ -236,7 +236,7 @@ namespace PelroTor
             {
                 try
                 {
-                    string sheetRef = SP0 + " 0 R";
+                    string sheetRef = sheetPageNum + " 0 R";
                     var pending = new List<KeyValuePair<int, string>>(); // /Kids indireto: reescrito à parte
                     string enc = PatchDict(pdf.GetObjText(footRootRef).Trim(), "Kids", v =>
                     {
@@ -284,25 +284,25 @@ namespace PelroTor
             }
             if (newRootText != null) put(pdf.RootNum, newRootText);
 
-            int pageO = pg != null ? pg.Num : FirstPage(pdf);
+            int pageNum = pg != null ? pg.Num : FirstPage(pdf);
             if (into == null)
             {
                 // Anotações por página: selo na alvo, widgets pendentes e rodapés nas suas páginas
                 var annotOn = new Dictionary<int, string>();
-                annotOn[pageO] = WFref
-                    + (LinkS > 0 ? (s4Mode == "ap" ? " " + LinkS + " 0 R"
-                                 : s4Mode == "btn" ? " " + UrlS + " 0 R"
-                                 : " " + UrlS + " 0 R " + LinkS + " 0 R") : "");
+                annotOn[pageNum] = widgetRef
+                    + (linkNum > 0 ? (linkMode == "ap" ? " " + linkNum + " 0 R"
+                                 : linkMode == "btn" ? " " + stripNum + " 0 R"
+                                 : " " + stripNum + " 0 R " + linkNum + " 0 R") : "");
                 foreach (var pp in planN) annotOn[pp.Geo.Num] = (annotOn.ContainsKey(pp.Geo.Num) ? annotOn[pp.Geo.Num] + " " : "") + pp.Num + " 0 R" + (pp.HasStrip ? " " + pp.StripNum + " 0 R " + pp.LinkNum + " 0 R" : "");
-                var footAP = new Dictionary<int, string>();
+                var grownBoxes = new Dictionary<int, string>();
                 if (sheetOn && footPages != null)
                 {
                     for (int i = 0; i < footPages.Count; i++)
                     {
                         PageGeo fpg = footPages[i];
-                        annotOn[fpg.Num] = (annotOn.ContainsKey(fpg.Num) ? annotOn[fpg.Num] + " " : "") + fhNum[i] + " 0 R";
+                        annotOn[fpg.Num] = (annotOn.ContainsKey(fpg.Num) ? annotOn[fpg.Num] + " " : "") + footNums[i] + " 0 R";
                         double g1, g2, g3, g4; PageFooter.Grow(fpg, out g1, out g2, out g3, out g4);
-                        footAP[fpg.Num] = "[" + R2(g1) + " " + R2(g2) + " " + R2(g3) + " " + R2(g4) + "]";
+                        grownBoxes[fpg.Num] = "[" + R2(g1) + " " + R2(g2) + " " + R2(g3) + " " + R2(g4) + "]";
                     }
                 }
                 foreach (var k in annotOn)
@@ -315,7 +315,7 @@ namespace PelroTor
                         return AppendToArray(v.Trim(), k.Value);
                     });
                     // Rodapé: caixa da página estendida para caber a faixa
-                    if (footAP.TryGetValue(k.Key, out string gbox))
+                    if (grownBoxes.TryGetValue(k.Key, out string gbox))
                     {
                         nDict = PatchDict(nDict, "MediaBox", v => gbox); nDict = PatchDict(nDict, "CropBox", v => gbox);
                         put(k.Key, nDict);
@@ -323,18 +323,18 @@ namespace PelroTor
                     else if (nDict != PatchDict(bText, "Annots", v => v)) put(k.Key, nDict);
                 }
             }
-            if (into != null && LinkS > 0)
+            if (into != null && linkNum > 0)
             {
                 // Campo reservado: as anotações do endereço vão para Annots da página do selo
-                string linkAdd = s4Mode == "ap" ? LinkS + " 0 R" : s4Mode == "btn" ? UrlS + " 0 R" : UrlS + " 0 R " + LinkS + " 0 R";
-                string pgTextL = pdf.GetObjText(pageO);
+                string linkAdd = linkMode == "ap" ? linkNum + " 0 R" : linkMode == "btn" ? stripNum + " 0 R" : stripNum + " 0 R " + linkNum + " 0 R";
+                string pgTextL = pdf.GetObjText(pageNum);
                 string nDictL = PatchDict(pgTextL, "Annots", v =>
                 {
                     if (v == null) return "[ " + linkAdd + " ]";
                     if (PdfLex.RefNumber(v, out int kidsRef, out _)) { string kids = pdf.GetObjText(kidsRef); put(kidsRef, AppendToArray(kids.Trim(), linkAdd)); return v; }
                     return AppendToArray(v.Trim(), linkAdd);
                 });
-                if (nDictL != PatchDict(pgTextL, "Annots", v => v)) put(pageO, nDictL);
+                if (nDictL != PatchDict(pgTextL, "Annots", v => v)) put(pageNum, nDictL);
             }
 
             // Dicionário da assinatura, com /ByteRange e /Contents reservados
@@ -346,48 +346,48 @@ namespace PelroTor
             string sigName = "Assinatura" + now.ToString("HHmmss") + new Random().Next(100, 999);
             string rect = pg != null ? topRect : "[0 0 0 0]";
             string widget = "<< /Type /Annot /Subtype /Widget /FT /Sig /T (" + sigName + ") /F 132 /Rect " + rect
-                + " /P " + pageO + " " + pdf.GenOf(pageO) + " R /V " + SIG + " 0 R"
-                + (pg != null ? " /AP << /N " + AP + " 0 R >>" : "") + " >>";
+                + " /P " + pageNum + " " + pdf.GenOf(pageNum) + " R /V " + sigNum + " 0 R"
+                + (pg != null ? " /AP << /N " + apNum + " 0 R >>" : "") + " >>";
             if (into != null)
-                widget = PatchDict(PatchDict(PatchDict(pdf.GetObjText(WF).Trim(), "V", v => SIG + " 0 R"),
-                                             "AP", v => "<< /N " + AP + " 0 R >>"),
+                widget = PatchDict(PatchDict(PatchDict(pdf.GetObjText(widgetNum).Trim(), "V", v => sigNum + " 0 R"),
+                                             "AP", v => "<< /N " + apNum + " 0 R >>"),
                                    "Rect", v => topRect);
 
             var append = new List<KeyValuePair<int, string>>();
-            append.Add(new KeyValuePair<int, string>(SIG, cont));
-            append.Add(new KeyValuePair<int, string>(WF, widget));
+            append.Add(new KeyValuePair<int, string>(sigNum, cont));
+            append.Add(new KeyValuePair<int, string>(widgetNum, widget));
 
             if (pg != null)
             {
-                string pixH;
-                using (var sh = SHA256.Create()) pixH = BitConverter.ToString(sh.ComputeHash(input)).Replace("-", "").ToLowerInvariant().Substring(0, 8);
-                Seal.LogoObjects(LogoSMask, out string logoDictNormal, out string logoDictDark);
-                string content = Seal.Content(wRect, hRect, holderName, Program.HolderDoc(cert), Seal.WhenText(now), pixH);
+                string docId;
+                using (var sh = SHA256.Create()) docId = BitConverter.ToString(sh.ComputeHash(input)).Replace("-", "").ToLowerInvariant().Substring(0, 8);
+                Seal.LogoObjects(logoMaskNum, out string logoImage, out string logoMask);
+                string content = Seal.Content(wRect, hRect, holderName, Program.HolderDoc(cert), Seal.WhenText(now), docId);
                 // AP da assinatura: parte de cima (conteúdo deslocado splitV); AP da faixa: parte de baixo
-                append.Add(new KeyValuePair<int, string>(AP, Seal.Appearance(wRect, hRect - splitV, pg.Rot, Seal.Shifted(content, splitV), FNT0, FNTB, LogoImg)));
-                append.Add(new KeyValuePair<int, string>(LinkB, Seal.Appearance(wRect, splitV, pg.Rot, content, FNT0, FNTB, LogoImg)));
+                append.Add(new KeyValuePair<int, string>(apNum, Seal.Appearance(wRect, hRect - splitV, pg.Rot, Seal.Shifted(content, splitV), fontNum, fontBoldNum, logoNum)));
+                append.Add(new KeyValuePair<int, string>(stripApNum, Seal.Appearance(wRect, splitV, pg.Rot, content, fontNum, fontBoldNum, logoNum)));
                 string linkA = "/A << /S /URI /URI (https://galvenia.com.br/verificar) >>";
-                string pParent = "/P " + pageO + " " + pdf.GenOf(pageO) + " R";
+                string pParent = "/P " + pageNum + " " + pdf.GenOf(pageNum) + " R";
                 string sealLinkRect = botRect;
-                if (s4Mode == "ap")
+                if (linkMode == "ap")
                 {
-                    append.Add(new KeyValuePair<int, string>(UrlS, "null"));
-                    append.Add(new KeyValuePair<int, string>(LinkS, "<< /Type /Annot /Subtype /Link /Rect " + botRect + " /Border [0 0 0] /F 4 " + pParent + " /AP << /N " + LinkB + " 0 R >> " + linkA + " >>"));
+                    append.Add(new KeyValuePair<int, string>(stripNum, "null"));
+                    append.Add(new KeyValuePair<int, string>(linkNum, "<< /Type /Annot /Subtype /Link /Rect " + botRect + " /Border [0 0 0] /F 4 " + pParent + " /AP << /N " + stripApNum + " 0 R >> " + linkA + " >>"));
                 }
-                else if (s4Mode == "btn")
+                else if (linkMode == "btn")
                 {
-                    append.Add(new KeyValuePair<int, string>(LinkS, "null"));
-                    append.Add(new KeyValuePair<int, string>(UrlS, "<< /Type /Annot /Subtype /Widget /FT /Btn /Ff 65536 /T (S4U_Endereco) /F 4 /Rect " + botRect + " " + pParent + " /MK << >> /AP << /N " + LinkB + " 0 R >> " + linkA + " >>"));
+                    append.Add(new KeyValuePair<int, string>(linkNum, "null"));
+                    append.Add(new KeyValuePair<int, string>(stripNum, "<< /Type /Annot /Subtype /Widget /FT /Btn /Ff 65536 /T (S4U_Endereco) /F 4 /Rect " + botRect + " " + pParent + " /MK << >> /AP << /N " + stripApNum + " 0 R >> " + linkA + " >>"));
                 }
                 else
                 {
-                    append.Add(new KeyValuePair<int, string>(UrlS, "<< /Type /Annot /Subtype /Stamp /NM (S4USealUrl) /F 196 /Rect " + botRect + " " + pParent + " /AP << /N " + LinkB + " 0 R >> >>"));
-                    append.Add(new KeyValuePair<int, string>(LinkS, "<< /Type /Annot /Subtype /Link /Rect " + sealLinkRect + " /Border [0 0 0] /F 4 " + pParent + " " + linkA + " >>"));
+                    append.Add(new KeyValuePair<int, string>(stripNum, "<< /Type /Annot /Subtype /Stamp /NM (S4USealUrl) /F 196 /Rect " + botRect + " " + pParent + " /AP << /N " + stripApNum + " 0 R >> >>"));
+                    append.Add(new KeyValuePair<int, string>(linkNum, "<< /Type /Annot /Subtype /Link /Rect " + sealLinkRect + " /Border [0 0 0] /F 4 " + pParent + " " + linkA + " >>"));
                 }
-                append.Add(new KeyValuePair<int, string>(FNT0, "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>"));
-                append.Add(new KeyValuePair<int, string>(FNTB, "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica-Bold /Encoding /WinAnsiEncoding >>"));
-                append.Add(new KeyValuePair<int, string>(LogoImg, logoDictNormal));
-                append.Add(new KeyValuePair<int, string>(LogoSMask, logoDictDark));
+                append.Add(new KeyValuePair<int, string>(fontNum, "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>"));
+                append.Add(new KeyValuePair<int, string>(fontBoldNum, "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica-Bold /Encoding /WinAnsiEncoding >>"));
+                append.Add(new KeyValuePair<int, string>(logoNum, logoImage));
+                append.Add(new KeyValuePair<int, string>(logoMaskNum, logoMask));
             }
 
             // Selos reservados: campo com posição mas sem assinatura, com o número da ordem
@@ -398,7 +398,7 @@ namespace PelroTor
                 if (!pp.HasStrip)
                 {
                     append.Add(new KeyValuePair<int, string>(pp.Num, "<< /Type /Annot /Subtype /Widget /FT /Sig /T (S4U_Pendente_" + pp.K + ") /TU (" + PendingFields.Tooltip(pp.K, pp.N) + ") /F 4 /Rect " + rectStr + " /P " + pp.Geo.Num + " " + pdf.GenOf(pp.Geo.Num) + " R /AP << /N " + pp.ApNum + " 0 R >> >>"));
-                    append.Add(new KeyValuePair<int, string>(pp.ApNum, Seal.Appearance(pp.DW, pp.DH, pp.Geo.Rot, PendingFields.PlaceholderContent(pp.DW, pp.DH, pp.K, pp.N, 0), FNT0, FNTB, LogoImg)));
+                    append.Add(new KeyValuePair<int, string>(pp.ApNum, Seal.Appearance(pp.DW, pp.DH, pp.Geo.Rot, PendingFields.PlaceholderContent(pp.DW, pp.DH, pp.K, pp.N, 0), fontNum, fontBoldNum, logoNum)));
                 }
                 else
                 {
@@ -407,8 +407,8 @@ namespace PelroTor
                     string contentP = PendingFields.PlaceholderContent(pp.DW, pp.DH, pp.K, pp.N, pp.Split);
                     string parentP = "/P " + pp.Geo.Num + " " + pdf.GenOf(pp.Geo.Num) + " R";
                     append.Add(new KeyValuePair<int, string>(pp.Num, "<< /Type /Annot /Subtype /Widget /FT /Sig /T (S4U_Pendente_" + pp.K + ") /TU (" + PendingFields.Tooltip(pp.K, pp.N) + ") /F 4 /Rect " + rectTop + " " + parentP + " /AP << /N " + pp.ApNum + " 0 R >> /S4UFaixa [ " + pp.StripNum + " 0 R " + pp.LinkNum + " 0 R ] /S4UCaixa " + rectStr + " >>"));
-                    append.Add(new KeyValuePair<int, string>(pp.ApNum, Seal.Appearance(pp.DW, pp.DH - pp.Split, pp.Geo.Rot, Seal.Shifted(contentP, pp.Split), FNT0, FNTB, LogoImg)));
-                    append.Add(new KeyValuePair<int, string>(pp.StripApNum, Seal.Appearance(pp.DW, pp.Split, pp.Geo.Rot, contentP, FNT0, FNTB, LogoImg)));
+                    append.Add(new KeyValuePair<int, string>(pp.ApNum, Seal.Appearance(pp.DW, pp.DH - pp.Split, pp.Geo.Rot, Seal.Shifted(contentP, pp.Split), fontNum, fontBoldNum, logoNum)));
+                    append.Add(new KeyValuePair<int, string>(pp.StripApNum, Seal.Appearance(pp.DW, pp.Split, pp.Geo.Rot, contentP, fontNum, fontBoldNum, logoNum)));
                     append.Add(new KeyValuePair<int, string>(pp.StripNum, "<< /Type /Annot /Subtype /Stamp /NM (S4UPendFaixa) /F 196 /Rect " + rectBottom + " " + parentP + " /AP << /N " + pp.StripApNum + " 0 R >> >>"));
                     append.Add(new KeyValuePair<int, string>(pp.LinkNum, "<< /Type /Annot /Subtype /Link /Rect " + rectBottom + " /Border [0 0 0] /F 4 " + parentP + " /A << /S /URI /URI (https://galvenia.com.br/assinador?abrir=1) >> >>"));
                 }
@@ -419,15 +419,15 @@ namespace PelroTor
             {
                 string serialHex;
                 using (var sh = SHA256.Create()) serialHex = BitConverter.ToString(sh.ComputeHash(input)).Replace("-", "").ToLowerInvariant();
-                Seal.LogoObjects(fSMask, out string sheetLogoNormal, out string sheetLogoDark);
+                Seal.LogoObjects(sheetLogoMaskNum, out string sheetLogoImage, out string sheetLogoMask);
                 int origin = seal != null ? Math.Min(Math.Max(seal.Page, 1), fpageCount) : 0;
                 string sheetContent = SignatureSheet.Content(sheet, cert, holderName, now, serialHex, serialHex.Substring(0, 8), fpageCount, origin);
-                append.Add(new KeyValuePair<int, string>(SP0, SignatureSheet.PageObject(footRootRef, pdf.GenOf(footRootRef), fFNTR, fFNTB, fLogo, fAP)));
-                append.Add(new KeyValuePair<int, string>(fAP, SignatureSheet.StreamObject(sheetContent)));
-                append.Add(new KeyValuePair<int, string>(fFNTR, "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>"));
-                append.Add(new KeyValuePair<int, string>(fFNTB, "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica-Bold /Encoding /WinAnsiEncoding >>"));
-                append.Add(new KeyValuePair<int, string>(fLogo, sheetLogoNormal));
-                append.Add(new KeyValuePair<int, string>(fSMask, sheetLogoDark));
+                append.Add(new KeyValuePair<int, string>(sheetPageNum, SignatureSheet.PageObject(footRootRef, pdf.GenOf(footRootRef), sheetFontNum, sheetFontBoldNum, sheetLogoNum, sheetContentNum)));
+                append.Add(new KeyValuePair<int, string>(sheetContentNum, SignatureSheet.StreamObject(sheetContent)));
+                append.Add(new KeyValuePair<int, string>(sheetFontNum, "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>"));
+                append.Add(new KeyValuePair<int, string>(sheetFontBoldNum, "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica-Bold /Encoding /WinAnsiEncoding >>"));
+                append.Add(new KeyValuePair<int, string>(sheetLogoNum, sheetLogoImage));
+                append.Add(new KeyValuePair<int, string>(sheetLogoMaskNum, sheetLogoMask));
                 if (footPages != null) // rodapé: mesmo número de série em cada página
                 {
                     for (int i2 = 0; i2 < footPages.Count; i2++)
@@ -436,8 +436,8 @@ namespace PelroTor
                         double r1, r2, r3, r4; PageFooter.Rect(pF, out r1, out r2, out r3, out r4);
                         string fc = PageFooter.Content(PageFooter.BoxWidth(pF), PageFooter.BoxHeight, serialHex,
                                                       i2 + 1, fpageCount + 1, sheet.Version, "Im2");
-                        append.Add(new KeyValuePair<int, string>(fhAP[i2], Seal.Appearance(PageFooter.BoxWidth(pF), PageFooter.BoxHeight, pF.Rot, fc, FNT0, FNTB, LogoImg)));
-                        append.Add(new KeyValuePair<int, string>(fhNum[i2], "<< /Type /Annot /Subtype /Stamp /NM (S4UFooter) /F 196 /Rect [" + R2(r1) + " " + R2(r2) + " " + R2(r3) + " " + R2(r4) + "] /P " + pF.Num + " " + pdf.GenOf(pF.Num) + " R /Contents (Rodape GALVENIA) /AP << /N " + fhAP[i2] + " 0 R >> >>"));
+                        append.Add(new KeyValuePair<int, string>(footApNums[i2], Seal.Appearance(PageFooter.BoxWidth(pF), PageFooter.BoxHeight, pF.Rot, fc, fontNum, fontBoldNum, logoNum)));
+                        append.Add(new KeyValuePair<int, string>(footNums[i2], "<< /Type /Annot /Subtype /Stamp /NM (S4UFooter) /F 196 /Rect [" + R2(r1) + " " + R2(r2) + " " + R2(r3) + " " + R2(r4) + "] /P " + pF.Num + " " + pdf.GenOf(pF.Num) + " R /Contents (Rodape GALVENIA) /AP << /N " + footApNums[i2] + " 0 R >> >>"));
                     }
                     sheet.FooterAdded = true;
                 }
@@ -480,20 +480,20 @@ namespace PelroTor
             else
             {
                 // A origem usa xref-stream: a seção nova também é um objeto /XRef com /W [1 4 2]
-                int XR = n++; newSize = n;
-                allNums.Add(XR); offsets[XR] = xrefPos;
+                int xrefNum = n++; newSize = n;
+                allNums.Add(xrefNum); offsets[xrefNum] = xrefPos;
                 var xrData = new MemoryStream();
                 var index = new StringBuilder();
                 foreach (int k in allNums)
                 {
                     index.Append(k).Append(" 1 ");
                     long off = offsets[k];
-                    int gen = k == XR ? 0 : pdf.GenOf(k);
+                    int gen = k == xrefNum ? 0 : pdf.GenOf(k);
                     byte[] row = { 1, (byte)(off >> 24), (byte)(off >> 16), (byte)(off >> 8), (byte)off, (byte)(gen >> 8), (byte)gen };
                     xrData.Write(row, 0, row.Length);
                 }
                 byte[] xrBytes = xrData.ToArray();
-                string head = XR + " 0 obj\n<< /Type /XRef /Size " + newSize + " /W [1 4 2] /Index [" + index.ToString().Trim() + "]\n"
+                string head = xrefNum + " 0 obj\n<< /Type /XRef /Size " + newSize + " /W [1 4 2] /Index [" + index.ToString().Trim() + "]\n"
                     + trBuf + "/Length " + xrBytes.Length + " >>\nstream\n";
                 byte[] headB = PdfLex.Latin1.GetBytes(head);
                 byte[] tailB = PdfLex.Latin1.GetBytes("\nendstream\nendobj\nstartxref\n" + xrefPos + "\n%%EOF\n");
