@@ -8,8 +8,8 @@ using System.Windows.Forms;
 
 namespace PelroTor
 {
-    // Janela 'grande' do assinador: escolher os arquivos a assinar, ver a cota gratuita r
-    // estante, assinar (com log do que aconteceu) e abrir a pasta.
+    // Janela 'grande' do assinador: escolher os arquivos a assinar, ver a cota gratuita
+    // restante, assinar (com log do que aconteceu) e abrir a pasta.
     internal sealed class MainWindow : Form
     {
         private readonly TextBox log = new TextBox();
@@ -53,7 +53,7 @@ namespace PelroTor
             };
             var sub = new Label
             {
-                Text = "Versão 1.4.0 · assinatura digital ICP-Brasil", Left = 76, Top = 46, Width = 400, Height = 18,
+                Text = "Versão " + Program.Version + " · assinatura digital ICP-Brasil", Left = 76, Top = 46, Width = 400, Height = 18,
                 ForeColor = Color.FromArgb(150, 175, 210)
             };
             head.Controls.AddRange(new Control[] { logo, title, sub });
@@ -200,7 +200,7 @@ namespace PelroTor
 
             // Vê antes, em cada PDF, se já está assinado e quantos lugares de assinatura
             // reservados ele tem.
-            int multi = 0, maxPending = 0;
+            int alreadySigned = 0, maxPending = 0;
             var pendings = new List<PendingField>[pdfs.Length];
             for (int i = 0; i < pdfs.Length; i++)
             {
@@ -208,7 +208,7 @@ namespace PelroTor
                 try
                 {
                     var bytes = File.ReadAllBytes(pdfs[i]);
-                    if (SignatureReader.Count(bytes) > 0) { multi++; }
+                    if (SignatureReader.Count(bytes) > 0) { alreadySigned++; }
                     pendings[i] = PendingFields.Find(new PdfFile(bytes));
                     maxPending = Math.Max(maxPending, pendings[i].Count);
                 }
@@ -231,7 +231,7 @@ namespace PelroTor
 
             var sheetMode = SignMode.NoManifest;
             int others = 1;
-            using (var modeDlg = new SignModeDialog(pdfs.Length, multi, maxPending))
+            using (var modeDlg = new SignModeDialog(pdfs.Length, alreadySigned, maxPending))
             {
                 if (modeDlg.ShowDialog(this) != DialogResult.OK) return;
                 sheetMode = modeDlg.Mode;
@@ -239,7 +239,7 @@ namespace PelroTor
             }
 
             // Em arquivo que já tem outra pessoa assinando, a folha do GALVENIA alteraria o que ela assinou.
-            bool intoGs = false;
+            bool sheetOnSigned = false;
             if (sheetMode != SignMode.NoManifest && signedNoSheet > 0)
             {
                 var answer = MessageBox.Show(this,
@@ -247,7 +247,7 @@ namespace PelroTor
                     "\n\nIncluir a folha de assinatura e o rodapé do GALVENIA muda o documento: a assinatura anterior continua lá, mas alguns leitores (como o Adobe) podem mostrá-la como “alterada depois de assinada”.\n\nSim: incluir a folha e o rodapé mesmo assim.\nNão: não mexer no documento; o manifesto sai em um relatório à parte.",
                     "Assinador GALVENIA", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
                 if (answer == DialogResult.Cancel) return;
-                intoGs = answer == DialogResult.Yes;
+                sheetOnSigned = answer == DialogResult.Yes;
             }
 
             var certs = Server.Candidates();
@@ -287,14 +287,14 @@ namespace PelroTor
                             geos = Seal.ListPages(pdoc);
                             if (pendings[i].Count > 0)
                             {
-                                var bytes = pendings[i][0];
+                                var next = pendings[i][0];
                                 var ask = MessageBox.Show(this,
                                     "Este documento (" + Path.GetFileName(pdfs[i]) + ") tem " + pendings[i].Count + " lugar(es) de assinatura reservado(s) pelo primeiro assinante.\n\n" +
-                                    "Assinar no próximo lugar livre (página " + bytes.Page + ")?\n\n" +
+                                    "Assinar no próximo lugar livre (página " + next.Page + ")?\n\n" +
                                     "Sim: a sua assinatura entra ali.\nNão: você escolhe outro lugar para o seu selo.",
                                     "Assinador GALVENIA", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
                                 if (ask == DialogResult.Cancel) { Say("Assinatura cancelada."); return; }
-                                if (ask == DialogResult.Yes) { pend[i] = bytes; continue; }
+                                if (ask == DialogResult.Yes) { pend[i] = next; continue; }
                             }
 
                             if (common != null)
@@ -313,7 +313,7 @@ namespace PelroTor
                                 // cai num padrão fixo: última página do documento, canto inferior direito.
                                 Log.Write("avulso: sem prévia de " + pdfs[i] + ": " + oe.Message);
                                 var geo = geos[geos.Count - 1];
-                                double sw = 200.0 / geo.DispW, sh = 54.0 / geo.DispH;
+                                double sw = Seal.DefaultW / geo.DispW, sh = Seal.DefaultH / geo.DispH;
                                 seals[i] = new SealPlace { Page = geos.Count, U1 = 0.95, V1 = 0.96, U0 = 0.95 - sw, V0 = 0.96 - sh };
                                 if (sheetMode == SignMode.OthersAfter)
                                 {
@@ -372,7 +372,7 @@ namespace PelroTor
                     };
                     try
                     {
-                        var sheet = new SheetInfo { Enabled = sheetMode != SignMode.NoManifest && pend[i] == null, AllowOnSigned = intoGs, PriorSignatures = priorCounts[i], Expected = sheetMode == SignMode.OthersAfter && staged[i] != null ? staged[i].Count + 1 : 1, FileName = Path.GetFileName(input), Version = "1.4.0" };
+                        var sheet = new SheetInfo { Enabled = sheetMode != SignMode.NoManifest && pend[i] == null, AllowOnSigned = sheetOnSigned, PriorSignatures = priorCounts[i], Expected = sheetMode == SignMode.OthersAfter && staged[i] != null ? staged[i].Count + 1 : 1, FileName = Path.GetFileName(input), Version = Program.Version };
                         var output = PdfSigner.Sign(File.ReadAllBytes(input), cert, chainDer, holder, seals[i], sheet, staged[i], pend[i]);
                         r.SheetAdded = sheet.Added; r.FooterAdded = sheet.FooterAdded;
                         r.SheetSkipped = sheetMode == SignMode.NoManifest ? "você escolheu assinar sem manifesto" : sheet.SkippedReason;
@@ -386,7 +386,7 @@ namespace PelroTor
                         {
                             try
                             {
-                                var rep = SignatureReport.Build(output, Path.GetFileName(dest), "1.4.0");
+                                var rep = SignatureReport.Build(output, Path.GetFileName(dest), Program.Version);
                                 if (rep != null) { var rp = Program.ReportPath(dest); File.WriteAllBytes(rp, rep); r.ReportPath = rp; Say("   relatório de assinaturas: " + rp); }
                             }
                             catch (Exception oe) { Log.Write("avulso: relatório: " + oe); Say("   não consegui gerar o relatório de assinaturas: " + oe.Message); }
@@ -430,7 +430,7 @@ namespace PelroTor
             }
             try
             {
-                var rep = SignatureReport.Build(File.ReadAllBytes(path), Path.GetFileName(path), "1.4.0");
+                var rep = SignatureReport.Build(File.ReadAllBytes(path), Path.GetFileName(path), Program.Version);
                 if (rep == null) { MessageBox.Show(this, "Este PDF não tem assinaturas digitais, então não há o que listar no relatório.", "Assinador GALVENIA", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
                 var dest = Program.ReportPath(path);
                 File.WriteAllBytes(dest, rep);
@@ -446,7 +446,7 @@ namespace PelroTor
         {
             int r = Quota.Remaining();
             quotaLbl.Text = r > 0
-                ? "Assinaturas gratuitas restantes: " + r + " de " + 5
+                ? "Assinaturas gratuitas restantes: " + r + " de " + Quota.Limit
                 : "As 5 assinaturas gratuitas acabaram. Crie a sua conta grátis no GALVENIA para continuar.";
         }
 
