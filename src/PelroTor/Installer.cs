@@ -34,7 +34,7 @@ namespace PelroTor
                 using (var u = Registry.CurrentUser.CreateSubKey(UninstallRoot + "\\" + UninstallKey))
                 {
                     u.SetValue("DisplayName", "Assinador GALVENIA");
-                    u.SetValue("DisplayVersion", "1.4.0");
+                    u.SetValue("DisplayVersion", Program.Version);
                     u.SetValue("Publisher", "WELTERA");
                     u.SetValue("DisplayIcon", exe);
                     u.SetValue("InstallLocation", Path.GetDirectoryName(exe));

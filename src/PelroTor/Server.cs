@@ -33,7 +33,7 @@ namespace PelroTor {
         public Server(Form owner, bool testMode) { this.owner = owner; this.testMode = testMode; }
 
         public void Start() {
-            listener.Prefixes.Add("http://127.0.0.1:65178/");
+            listener.Prefixes.Add("http://127.0.0.1:" + Program.Port + "/");
             listener.Start();
             Task.Run(() => AcceptLoop());
         }
@@ -61,7 +61,7 @@ namespace PelroTor {
                 string origin = ctx.Request.Headers["Origin"] ?? "";
                 bool originOk = Program.AllowedOrigins.Contains(origin);
                 if (!HostOk(ctx.Request.Headers["Host"]) || !ctx.Request.IsWebSocketRequest || !originOk) {
-                    byte[] info = Encoding.UTF8.GetBytes("Assinador GALVENIA 1.4.0 em execução.");
+                    byte[] info = Encoding.UTF8.GetBytes("Assinador GALVENIA " + Program.Version + " em execução.");
                     ctx.Response.StatusCode = ctx.Request.IsWebSocketRequest ? 403 : 200;
                     ctx.Response.ContentType = "text/plain; charset=utf-8";
                     ctx.Response.OutputStream.Write(info, 0, info.Length);
@@ -100,7 +100,7 @@ namespace PelroTor {
             Dictionary<string, object> result;
             try {
                 string cmd = req.ContainsKey("command") ? Convert.ToString(req["command"]) : "";
-                if (cmd == "version") result = new Dictionary<string, object> { { "name", "GALVENIA Assinador" }, { "version", "1.4.0" } };
+                if (cmd == "version") result = new Dictionary<string, object> { { "name", "GALVENIA Assinador" }, { "version", Program.Version } };
                 else if (cmd == "selectCertificate") result = SelectCertificate(origin, req.ContainsKey("testSubject") ? Convert.ToString(req["testSubject"]) : null);
                 else if (cmd == "sign") result = Sign(req);
                 else if (cmd == "openSign") { if (Program.OpenSignHandler != null) Program.OpenSignHandler(); result = new Dictionary<string, object> { { "ok", true } }; }
