@@ -329,7 +329,7 @@ namespace PelroTor
             {
                 // clique só: o SELO no tamanho CERTO (mesma escala de exibição das páginas),
                 // com o CENTRO em onde foi clicado
-                double sW = 200.0 / g.DispW, sH = 54.0 / g.DispH;
+                double sW = Seal.DefaultW / g.DispW, sH = Seal.DefaultH / g.DispH;
                 double cx = dragTo.X / wd, cy = dragTo.Y / hd;
                 u0 = Clamp(cx - sW / 2, 0, 1 - sW);
                 v0 = Clamp(cy - sH / 2, 0, 1 - sH);
@@ -394,7 +394,7 @@ namespace PelroTor
             DrawSeal(g, r2);
         }
 
-        // Desenho do selo da janela – só orientação; quem manda é o SignPs.
+        // Desenho do selo da janela – só orientação; quem manda é o Seal.
         private void DrawSeal(Graphics g, RectangleF r)
         {
             float k = Math.Min(r.Width / 200f, r.Height / 54f);
@@ -429,7 +429,7 @@ namespace PelroTor
                 Color.FromArgb(77, 77, 102));
             DrawLine(g, "A conformidade com a assinatura pode ser verificada em:", ox + 6 * k,
                 oy + 38.5f * k, 5 * k, false, Color.FromArgb(115, 115, 140));
-            DrawLine(g, "https://galvenia.example/verificar", ox + 6 * k, oy + 45.5f * k, 5 * k,
+            DrawLine(g, Seal.VerifyUrl, ox + 6 * k, oy + 45.5f * k, 5 * k,
                 false, Color.FromArgb(26, 77, 179));
             float logoW = 40 * k;
             float logoH = logoW / 3.75f;

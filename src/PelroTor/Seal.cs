@@ -274,9 +274,8 @@ namespace PelroTor
         {
             double w = 0;
             string t = StripAccents(text);
-            foreach (char ch0 in t)
+            foreach (char ch in t)
             {
-                char ch = ch0;
                 w += (ch >= 32 && ch < 32 + BoldW.Length) ? BoldW[ch - 32] : 600;
             }
             return w;
@@ -286,27 +285,27 @@ namespace PelroTor
             var l = new NameLayout();
             string name = holder.Replace("  ", " ").Trim().ToUpper(
                 new CultureInfo("pt-BR"));
-            const double area = 200 - 6 - 6;              // text area inside the seal
+            const double area = DefaultW - TextLeft - TextLeft;              // text area inside the seal
             double em = Math.Max(1, BoldWidth(name)) / 1000.0;
-            double fi = Math.Max(6, Math.Min(9.5, area / em));
+            double fi = Math.Max(NameMin, Math.Min(NameMax, area / em));
             l.NameSize = fi;
             if (string.IsNullOrEmpty(doc)) return l;
 
-            double docW = RegularWidth(doc) / 1000.0 * 6;
+            double docW = RegularWidth(doc) / 1000.0 * DocSize;
             l.DocWidth = docW;
-            double room = area - docW - 6;
-            double fim = Math.Min(9.5, room / em);
-            if (fim >= 6)
+            double room = area - docW - DocGap;
+            double fim = Math.Min(NameMax, room / em);
+            if (fim >= NameMin)
             {
                 l.NameSize = fim;
                 l.DocBesideName = true;
-                l.DocX = 6 + em * fim + 6;
+                l.DocX = TextLeft + em * fim + DocGap;
                 l.DocY = 30;
             }
             else
             {
                 double statusW = BoldWidth("ASSINADO DIGITALMENTE - ICP-BRASIL") / 1000.0 * 6;
-                if (statusW + 6 + docW <= area)
+                if (statusW + DocGap + docW <= area)
                 {
                     l.DocOnTop = true;
                     l.DocX = 194 - docW;
@@ -319,7 +318,7 @@ namespace PelroTor
         public static double SplitV(double dispW, double dispH)
         {
             double s = Math.Min(dispW / DefaultW, dispH / DefaultH);
-            return (dispH - DefaultH * s) / 2 + 16 * s;
+            return (dispH - DefaultH * s) / 2 + StripH * s;
         }
         public const double StripH = 16;
         public const double NameMax = 9.5, NameMin = 6;

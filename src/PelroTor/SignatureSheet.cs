@@ -169,8 +169,8 @@ namespace PelroTor
             }
 
             // Rodapé com o SHA-256 do original, igual ao das demais páginas.
-            o.Append("q 1 0 0 1 " + Num(14) + " " + Num(5) + " cm\n");
-            o.Append(PageFooter.Content(PW - 28, PageFooter.BoxHeight, originalSha256, originalPages + 1, originalPages + 1, info.Version, "Logo"));
+            o.Append("q 1 0 0 1 " + Num(PageFooter.Margin) + " " + Num(PageFooter.BoxBottom) + " cm\n");
+            o.Append(PageFooter.Content(PW - 2 * PageFooter.Margin, PageFooter.BoxHeight, originalSha256, originalPages + 1, originalPages + 1, info.Version, "Logo"));
             o.Append("Q\n");
             return o.ToString();
         }
