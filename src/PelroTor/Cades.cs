@@ -77,7 +77,7 @@ namespace PelroTor
             byte[] algSha = Der.Seq(Der.Oid(OidSha256), Der.Null());
             byte[] signerInfo = Der.Seq(Der.Int(1), Der.Seq(issuer, serial), algSha,
                 Der.Tlv(0xA0, attrSet), Der.Seq(Der.Oid(OidSha256Rsa), Der.Null()), Der.Octets(sig));
-            byte[] certSeq = Der.Tlv(0xA0, chainDer.ToArray().Length == 0 ? new[] { signer.RawData } : chainDer.ToArray());
+            byte[] certSeq = Der.Tlv(0xA0, chainDer.Count == 0 ? new[] { signer.RawData } : chainDer.ToArray());
             byte[] signedData = Der.Seq(Der.Int(1), Der.Set(algSha), Der.Seq(Der.Oid(OidData)), certSeq, Der.Set(signerInfo));
             return Der.Seq(Der.Oid(OidSignedData), Der.Tlv(0xA0, signedData));
         }
