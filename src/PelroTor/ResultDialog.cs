@@ -182,15 +182,13 @@ namespace PelroTor
             details.SelectionStart = 0; details.SelectionLength = 0;
         }
 
-        public static
-        void OpenFile(string path)
+        public static void OpenFile(string path)
         {
             try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = true }); }
             catch (Exception ex) { MessageBox.Show("Não foi possível abrir o arquivo.\n\n" + ex.Message, "Assinador GALVENIA", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
         }
 
-        public static
-        void ShowInFolder(string path)
+        public static void ShowInFolder(string path)
         {
             try { System.Diagnostics.Process.Start("explorer.exe", "/select,\"" + path + "\""); }
             catch (Exception ex) { MessageBox.Show("Não foi possível abrir a pasta.\n\n" + ex.Message, "Assinador GALVENIA", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
