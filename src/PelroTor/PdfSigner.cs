@@ -181,7 +181,7 @@ namespace PelroTor
                 botRect = Seal.MapBox(pg, minX, minY, wRect, hRect, 0, 0, wRect, splitV);
             }
             // Selos reservados de outras assinaturas, numerados a partir de 2
-            var planN = new List<PendingPlan>();
+            var plans = new List<PendingPlan>();
             if (pendingSeals != null && pendingSeals.Count > 0 && into == null)
             {
                 if (pg == null) throw new PdfException("A reserva de lugares para outras assinaturas precisa do selo desta assinatura.");
@@ -195,18 +195,18 @@ namespace PelroTor
                     if (pp.DW < 20 || pp.DH < 8) throw new PdfException("A área escolhida para uma das assinaturas reservadas é pequena demais.");
                     pp.Num = n++; pp.ApNum = n++; pp.K = order++; pp.N = pendingSeals.Count + 1;
                     if (pp.DW >= 135 && pp.DH >= 44) { pp.HasStrip = true; pp.StripNum = n++; pp.StripApNum = n++; pp.LinkNum = n++; pp.Split = Seal.SplitV(pp.DW, pp.DH); }
-                    planN.Add(pp);
+                    plans.Add(pp);
                 }
             }
             // Campos novos do AcroForm: o widget da assinatura, o botão (modo btn) e as reservas
             string fieldsAdd = ((into == null ? widgetRef + " " : "")
                 + (linkMode == "btn" && into == null && stripNum > 0 ? stripNum + " 0 R " : "")
-                + string.Join(" ", planN.Select(pp => pp.Num + " 0 R"))).Trim();
+                + string.Join(" ", plans.Select(pp => pp.Num + " 0 R"))).Trim();
 
             // === Folha de assinatura: a página acrescentada ao fim do documento ===
             bool sheetOn = sheet != null && sheet.Enabled;
             if (sheet != null) { sheet.Added = false; sheet.SkippedReason = null; }
-            int sheetPageNum = 0, sheetContentNum = 0, sheetFontNum = 0, sheetFontBoldNum = 0, sheetLogoNum = 0, sheetLogoMaskNum = 0; int footRootRef = 0; int fpageCount = 0;
+            int sheetPageNum = 0, sheetContentNum = 0, sheetFontNum = 0, sheetFontBoldNum = 0, sheetLogoNum = 0, sheetLogoMaskNum = 0; int pagesNum = 0; int pageCount = 0;
             List<PageGeo> footPages = null;
             var footNums = new List<int>(); var footApNums = new List<int>(); // rodapé: annot/AP por página
             if (sheetOn && SignatureSheet.HasSheet(input)) { sheetOn = false; sheet.SkippedReason = "o documento já tem a folha de assinatura do GALVENIA"; }
@@ -217,8 +217,8 @@ namespace PelroTor
             {
                 try
                 {
-                    footRootRef = PagesRef(pdf.GetObjText(pdf.RootNum));
-                    fpageCount = Seal.ListPages(pdf).Count;
+                    pagesNum = PagesRef(pdf.GetObjText(pdf.RootNum));
+                    pageCount = Seal.ListPages(pdf).Count;
                     sheetPageNum = n++; sheetContentNum = n++; sheetFontNum = n++; sheetFontBoldNum = n++; sheetLogoNum = n++; sheetLogoMaskNum = n++;
                     if (pg != null && into == null && IndexOf(input, "/NM (S4UFooter)", 0) < 0 && IndexOf(input, "/verificar?c=S4U-", 0) < 0)
                     {
@@ -238,7 +238,7 @@ namespace PelroTor
                 {
                     string sheetRef = sheetPageNum + " 0 R";
                     var pending = new List<KeyValuePair<int, string>>(); // /Kids indireto: reescrito à parte
-                    string enc = PatchDict(pdf.GetObjText(footRootRef).Trim(), "Kids", v =>
+                    string enc = PatchDict(pdf.GetObjText(pagesNum).Trim(), "Kids", v =>
                     {
                         if (v == null) throw new PdfException("sem Kids");
                         if (PdfLex.RefNumber(v, out int kidsRef, out _)) { pending.Add(new KeyValuePair<int, string>(kidsRef, AppendToArray(pdf.GetObjText(kidsRef).Trim(), sheetRef))); return v; }
@@ -249,7 +249,7 @@ namespace PelroTor
                         if (v == null) throw new PdfException("sem Count");
                         return (int.Parse(v.Trim(), System.Globalization.CultureInfo.InvariantCulture) + 1).ToString(System.Globalization.CultureInfo.InvariantCulture);
                     });
-                    put(footRootRef, enc);
+                    put(pagesNum, enc);
                     foreach (var kv in pending) put(kv.Key, kv.Value);
                     sheet.Added = true;
                 }
@@ -293,7 +293,7 @@ namespace PelroTor
                     + (linkNum > 0 ? (linkMode == "ap" ? " " + linkNum + " 0 R"
                                  : linkMode == "btn" ? " " + stripNum + " 0 R"
                                  : " " + stripNum + " 0 R " + linkNum + " 0 R") : "");
-                foreach (var pp in planN) annotOn[pp.Geo.Num] = (annotOn.ContainsKey(pp.Geo.Num) ? annotOn[pp.Geo.Num] + " " : "") + pp.Num + " 0 R" + (pp.HasStrip ? " " + pp.StripNum + " 0 R " + pp.LinkNum + " 0 R" : "");
+                foreach (var pp in plans) annotOn[pp.Geo.Num] = (annotOn.ContainsKey(pp.Geo.Num) ? annotOn[pp.Geo.Num] + " " : "") + pp.Num + " 0 R" + (pp.HasStrip ? " " + pp.StripNum + " 0 R " + pp.LinkNum + " 0 R" : "");
                 var grownBoxes = new Dictionary<int, string>();
                 if (sheetOn && footPages != null)
                 {
@@ -339,7 +339,7 @@ namespace PelroTor
 
             // Dicionário da assinatura, com /ByteRange e /Contents reservados
             string holder = holderName.Length > 64 ? holderName.Substring(0, 64) : holderName;
-            string cont = "<<\n/Type /Sig\n/Filter /Adobe.PPKLite\n/SubFilter /ETSI.CAdES.detached\n"
+            string sigDict = "<<\n/Type /Sig\n/Filter /Adobe.PPKLite\n/SubFilter /ETSI.CAdES.detached\n"
                 + "/ByteRange [0 0000000000 0000000000 0000000000]\n/Contents <" + new string('0', ContentsBytes * 2) + ">\n"
                 + "/M (" + PdfDate(now) + ")\n/Name (" + Esc(holder) + ")\n/Reason (Assinatura digital ICP-Brasil)\n/Location (Assinador GALVENIA)\n>>";
 
@@ -354,7 +354,7 @@ namespace PelroTor
                                    "Rect", v => topRect);
 
             var append = new List<KeyValuePair<int, string>>();
-            append.Add(new KeyValuePair<int, string>(sigNum, cont));
+            append.Add(new KeyValuePair<int, string>(sigNum, sigDict));
             append.Add(new KeyValuePair<int, string>(widgetNum, widget));
 
             if (pg != null)
@@ -392,7 +392,7 @@ namespace PelroTor
 
             // Selos reservados: campo com posição mas sem assinatura, com o número da ordem
             // desenhado no AP, em duas faixas quando a caixa é alta
-            foreach (var pp in planN)
+            foreach (var pp in plans)
             {
                 string rectStr = "[" + R2(pp.X1) + " " + R2(pp.Y1) + " " + R2(pp.X2) + " " + R2(pp.Y2) + "]";
                 if (!pp.HasStrip)
@@ -420,9 +420,9 @@ namespace PelroTor
                 string serialHex;
                 using (var sh = SHA256.Create()) serialHex = BitConverter.ToString(sh.ComputeHash(input)).Replace("-", "").ToLowerInvariant();
                 Seal.LogoObjects(sheetLogoMaskNum, out string sheetLogoImage, out string sheetLogoMask);
-                int origin = seal != null ? Math.Min(Math.Max(seal.Page, 1), fpageCount) : 0;
-                string sheetContent = SignatureSheet.Content(sheet, cert, holderName, now, serialHex, serialHex.Substring(0, 8), fpageCount, origin);
-                append.Add(new KeyValuePair<int, string>(sheetPageNum, SignatureSheet.PageObject(footRootRef, pdf.GenOf(footRootRef), sheetFontNum, sheetFontBoldNum, sheetLogoNum, sheetContentNum)));
+                int origin = seal != null ? Math.Min(Math.Max(seal.Page, 1), pageCount) : 0;
+                string sheetContent = SignatureSheet.Content(sheet, cert, holderName, now, serialHex, serialHex.Substring(0, 8), pageCount, origin);
+                append.Add(new KeyValuePair<int, string>(sheetPageNum, SignatureSheet.PageObject(pagesNum, pdf.GenOf(pagesNum), sheetFontNum, sheetFontBoldNum, sheetLogoNum, sheetContentNum)));
                 append.Add(new KeyValuePair<int, string>(sheetContentNum, SignatureSheet.StreamObject(sheetContent)));
                 append.Add(new KeyValuePair<int, string>(sheetFontNum, "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>"));
                 append.Add(new KeyValuePair<int, string>(sheetFontBoldNum, "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica-Bold /Encoding /WinAnsiEncoding >>"));
@@ -435,7 +435,7 @@ namespace PelroTor
                         var pF = footPages[i2];
                         double r1, r2, r3, r4; PageFooter.Rect(pF, out r1, out r2, out r3, out r4);
                         string fc = PageFooter.Content(PageFooter.BoxWidth(pF), PageFooter.BoxHeight, serialHex,
-                                                      i2 + 1, fpageCount + 1, sheet.Version, "Im2");
+                                                      i2 + 1, pageCount + 1, sheet.Version, "Im2");
                         append.Add(new KeyValuePair<int, string>(footApNums[i2], Seal.Appearance(PageFooter.BoxWidth(pF), PageFooter.BoxHeight, pF.Rot, fc, fontNum, fontBoldNum, logoNum)));
                         append.Add(new KeyValuePair<int, string>(footNums[i2], "<< /Type /Annot /Subtype /Stamp /NM (S4UFooter) /F 196 /Rect [" + R2(r1) + " " + R2(r2) + " " + R2(r3) + " " + R2(r4) + "] /P " + pF.Num + " " + pdf.GenOf(pF.Num) + " R /Contents (Rodape GALVENIA) /AP << /N " + footApNums[i2] + " 0 R >> >>"));
                     }
