@@ -40,19 +40,19 @@ namespace PelroTor {
           : "Mais alguém vai assinar estes documentos?"
       };
       header.Controls.Add(title);
-      string sinal = alreadySigned == 0 ? ""
+      string status = alreadySigned == 0 ? ""
         : alreadySigned == total
           ? (total == 1 ? "Este documento já tem assinatura de outra pessoa."
               : "Todos os documentos já têm assinatura de outras pessoas.")
           : alreadySigned + " de " + total + " documentos já têm assinatura de outras pessoas.";
       if (reservedFree > 0)
-        sinal += (sinal.Length > 0 ? " " : "") + (reservedFree == 1
+        status += (status.Length > 0 ? " " : "") + (reservedFree == 1
           ? "Resta 1 lugar de assinatura reservado."
           : "Restam " + reservedFree + " lugares de assinatura reservados.");
-      Label sig = new Label {
+      Label statusLbl = new Label {
         Left = 22, Top = 72, Width = 536, Height = 22,
         ForeColor = Color.FromArgb(29, 78, 216), Font = new Font("Segoe UI Semibold", 9.5f),
-        Text = sinal
+        Text = status
       };
       alone.Text = "Só eu assino: incluir o manifesto da assinatura";
       alone.Checked = true;
@@ -63,7 +63,7 @@ namespace PelroTor {
           + "Se o documento já tem assinatura, eu pergunto antes de alterá-lo; sem alterar, o manifesto sai em um relatório à parte."
       };
       others.Text = "Outras pessoas vão assinar depois de mim";
-      Label principalHelp = new Label {
+      Label othersHelp = new Label {
         Left = 44, Top = 226, Width = 514, Height = 70,
         ForeColor = Color.FromArgb(90, 100, 120),
         Text = "Você marca no documento onde cada uma vai assinar: os lugares ficam reservados no PDF. "
@@ -103,8 +103,8 @@ namespace PelroTor {
       AcceptButton = ok; CancelButton = cancel;
       if (reservedFree > 1) { alone.Checked = false; others.Checked = true; }
       else if (reservedFree == 1) alone.Checked = true;
-      Controls.AddRange(new Control[] { header, sig, alone, aloneHelp, others,
-        principalHelp, countLabel, count, none, noneHelp, ok, cancel });
+      Controls.AddRange(new Control[] { header, statusLbl, alone, aloneHelp, others,
+        othersHelp, countLabel, count, none, noneHelp, ok, cancel });
     }
   }
 
