@@ -21,7 +21,7 @@ namespace PelroTor {
         public const string DownloadUrl = "https://assinador.example/assinador";
         public const string OpenLinkUrl = "https://assinador.example/assinador?abrir=1";
 
-        static double D(string s)
+        static double ParseNum(string s)
         {
             return double.Parse(s, CultureInfo.InvariantCulture);
         }
@@ -58,8 +58,8 @@ namespace PelroTor {
                 var pageIdx = pages.FindIndex(p => p.Num == pageNum);
                 if (pageIdx < 0) continue;
 
-                double xa = D(mr.Groups[1].Value), ya = D(mr.Groups[2].Value),
-                       xb = D(mr.Groups[3].Value), yb = D(mr.Groups[4].Value);
+                double xa = ParseNum(mr.Groups[1].Value), ya = ParseNum(mr.Groups[2].Value),
+                       xb = ParseNum(mr.Groups[3].Value), yb = ParseNum(mr.Groups[4].Value);
                 var f = new PendingField
                 {
                     Num = num,
@@ -75,8 +75,8 @@ namespace PelroTor {
                 var mb = BoxRx.Match(txt);
                 if (mb.Success)
                 {
-                    double bxa = D(mb.Groups[1].Value), bya = D(mb.Groups[2].Value),
-                           bxb = D(mb.Groups[3].Value), byb = D(mb.Groups[4].Value);
+                    double bxa = ParseNum(mb.Groups[1].Value), bya = ParseNum(mb.Groups[2].Value),
+                           bxb = ParseNum(mb.Groups[3].Value), byb = ParseNum(mb.Groups[4].Value);
                     f.X1 = Math.Min(bxa, bxb); f.Y1 = Math.Min(bya, byb);
                     f.X2 = Math.Max(bxa, bxb); f.Y2 = Math.Max(bya, byb);
                 }
