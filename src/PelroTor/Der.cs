@@ -16,9 +16,9 @@ namespace PelroTor
 
         public static byte[] Cat(params byte[][] parts)
         {
-            int L = 0;
-            foreach (var p in parts) L += p.Length;
-            var o = new byte[L];
+            int total = 0;
+            foreach (var p in parts) total += p.Length;
+            var o = new byte[total];
             int pos = 0;
             foreach (var p in parts) { Buffer.BlockCopy(p, 0, o, pos, p.Length); pos += p.Length; }
             return o;

@@ -420,7 +420,7 @@ namespace PelroTor
 
     internal static class Log
     {
-        private static readonly object L = new object();
+        private static readonly object FileLock = new object();
         public static void Write(string m)
         {
             try
@@ -428,7 +428,7 @@ namespace PelroTor
                 var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GALVENIA");
                 Directory.CreateDirectory(dir);
                 var path = Path.Combine(dir, "assinador.log");
-                lock (L)
+                lock (FileLock)
                 {
                     if (File.Exists(path) && new FileInfo(path).Length > 200000) File.Delete(path);
                     File.AppendAllText(path, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + m + Environment.NewLine);
