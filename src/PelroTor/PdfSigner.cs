@@ -121,7 +121,8 @@ namespace PelroTor
             catch (PdfException e)
             {
                 if (e.Message.StartsWith("Este PDF") || e.Message.StartsWith("A chave") || e.Message.StartsWith("A área")
-                    || e.Message.StartsWith("A assinatura") || e.Message.StartsWith("Não consegui")) throw;
+                    || e.Message.StartsWith("A assinatura") || e.Message.StartsWith("Não consegui")
+                    || e.Message.StartsWith("A reserva") || e.Message.StartsWith("Não achei a página")) throw;
                 throw new PdfException(DamagedMsg);
             }
             catch (IndexOutOfRangeException) { throw new PdfException(DamagedMsg); }

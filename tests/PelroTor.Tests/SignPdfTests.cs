@@ -89,6 +89,8 @@ namespace PelroTor.Tests
             byte[] pdf = TestPdf.Plain(1);
             var tooSmall = Assert.Throws<PdfException>(() => Sign(pdf, Place(1, 0.5, 0.5, 10, 5), Sheet(false)));
             Assert.Equal("A área escolhida para o selo é pequena demais.", tooSmall.Message);
+            var noSeal = Assert.Throws<PdfException>(() => Sign(pdf, null, Sheet(false), new List<SealPlace> { Place(1, 0.1, 0.5, 120, 40) }));
+            Assert.StartsWith("A reserva de lugares", noSeal.Message);
 
             // Folha sobre um PDF já assinado: só com AllowOnSigned; e nunca uma segunda folha.
             byte[] signed = Sign(pdf, Place(1, 0.5, 0.8, 200, 54), Sheet(false));
