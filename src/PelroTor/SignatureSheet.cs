@@ -159,7 +159,7 @@ namespace PelroTor
                 if (info.PriorSignatures > 0)
                     row("Assinaturas anteriores", info.PriorSignatures + " (o documento já tinha assinatura de outras pessoas antes desta)", 9.5);
                 if (info.Expected > 1)
-                    row("Assinaturas previstas", info.Expected + " no total. Esta é a primeira; as demais entram nos lugares reservados e constam do relatório de assinaturas. "
+                    row("Assinaturas previstas", (info.PriorSignatures + info.Expected) + " no total. Esta é a " + (info.PriorSignatures > 0 ? (info.PriorSignatures + 1) + "ª" : "primeira") + "; as demais entram nos lugares reservados e constam do relatório de assinaturas. "
                         + "Quem recebe o documento assina no Adobe Reader (clicando no quadro reservado) ou no Assinador GALVENIA gratuito: https://galvenia.example/assinador", 9.5);
 
                 section("COMO CONFERIR");

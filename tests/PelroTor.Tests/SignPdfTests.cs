@@ -99,8 +99,10 @@ namespace PelroTor.Tests
             Assert.False(refused.Added);
             Assert.Contains("já tem assinatura", refused.SkippedReason);
             var allowed = Sheet(true, 2, true);
+            allowed.PriorSignatures = 1;
             byte[] withSheet = Sign(signed, Place(1, 0.1, 0.8, 200, 54), allowed);
             Assert.True(allowed.Added);
+            Assert.Contains("3 no total. Esta é a 2ª;", PdfLex.Latin1.GetString(withSheet));
             var again = Sheet(true, 3, true);
             Sign(withSheet, Place(1, 0.1, 0.6, 200, 54), again);
             Assert.False(again.Added);
