@@ -43,6 +43,10 @@ namespace PelroTor {
         public IEnumerable<int> ObjectNumbers() {
             return xref.Where(kv => kv.Value.Type == 1).Select(kv => kv.Key).OrderBy(k => k).ToList();
         }
+        // Objetos comprimidos: número -> { fluxo de objetos, posição dentro dele }.
+        public Dictionary<int, int[]> PackedObjects() {
+            return xref.Where(kv => kv.Value.Type == 2).ToDictionary(kv => kv.Key, kv => new[] { (int)kv.Value.A, kv.Value.B });
+        }
         public long OffsetOf(int num) {
             XrefEntry e;
             return xref.TryGetValue(num, out e) && e.Type == 1 ? e.A : -1;
@@ -96,6 +100,33 @@ namespace PelroTor {
                 }
             }
             if (xref.Count == 0) throw new PdfException("Não consegui ler a estrutura deste PDF (nenhum objeto encontrado).");
+            // fluxos de objetos e de referências, na ordem do arquivo: indexa os objetos comprimidos e lê o Root do /XRef
+            foreach (int onum in xref.Where(kv => kv.Value.Type == 1).OrderBy(kv => kv.Value.A).Select(kv => kv.Key).ToList()) {
+                try {
+                    byte[] bf; int bs, be;
+                    if (!TryGetObj(onum, out bf, out bs, out be) || bf[bs] != '<') continue;
+                    List<DictEntry> dict = PdfLex.ParseDict(bf, bs);
+                    DictEntry e;
+                    if (!PdfLex.Find(dict, "Type", out e)) continue;
+                    string type = PdfLex.Latin1.GetString(bf, e.ValueStart, e.ValueEnd - e.ValueStart);
+                    int rn, rg;
+                    if (type == "/ObjStm") {
+                        ObjStm os = GetObjStm(onum);
+                        for (int i = 0; i < os.Nums.Length; i++) {
+                            XrefEntry old;
+                            if (xref.TryGetValue(os.Nums[i], out old) && old.Type == 1) continue;
+                            xref[os.Nums[i]] = new XrefEntry { Type = 2, A = onum, B = i };
+                            LastIsXrefStream = true; // só a xref em fluxo aponta objeto comprimido
+                            if (os.Nums[i] > maxNum) maxNum = os.Nums[i];
+                        }
+                    } else if (type == "/XRef" && PdfLex.Find(dict, "Root", out e) && PdfLex.RefNumber(PdfLex.Latin1.GetString(bf, e.ValueStart, e.ValueEnd - e.ValueStart), out rn, out rg)) {
+                        RootNum = rn;
+                        InfoRef = PdfLex.Find(dict, "Info", out e) ? PdfLex.Latin1.GetString(bf, e.ValueStart, e.ValueEnd - e.ValueStart) : null;
+                        IdText = PdfLex.Find(dict, "ID", out e) ? PdfLex.Latin1.GetString(bf, e.ValueStart, e.ValueEnd - e.ValueStart) : null;
+                    }
+                } catch (Exception) {
+                }
+            }
             Size = maxNum + 1;
             // 1) procurar o Root nos trailers encontrados no arquivo
             int tpos = 0;

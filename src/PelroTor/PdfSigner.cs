@@ -454,12 +454,15 @@ namespace PelroTor
 
             long xrefPos = outMs.Position;
             // No recuperado, os objetos do documento original também ganham entrada na xref nova
+            var packed = new Dictionary<int, int[]>();
             if (pdf.Recovered)
             {
                 foreach (int k0 in pdf.ObjectNumbers())
                     if (!offsets.ContainsKey(k0)) offsets[k0] = pdf.OffsetOf(k0);
+                foreach (var kv in pdf.PackedObjects())
+                    if (!offsets.ContainsKey(kv.Key)) packed[kv.Key] = kv.Value;
             }
-            var allNums = offsets.Keys.OrderBy(k => k).ToList();
+            var allNums = offsets.Keys.Concat(packed.Keys).OrderBy(k => k).ToList();
             int newSize = n;
 
             // Entradas do trailer de origem que seguem para a cadeia: /Root, /Info, /ID e /Prev
@@ -488,9 +491,10 @@ namespace PelroTor
                 foreach (int k in allNums)
                 {
                     index.Append(k).Append(" 1 ");
-                    long off = offsets[k];
-                    int gen = k == xrefNum ? 0 : pdf.GenOf(k);
-                    byte[] row = { 1, (byte)(off >> 24), (byte)(off >> 16), (byte)(off >> 8), (byte)off, (byte)(gen >> 8), (byte)gen };
+                    bool isPacked = packed.TryGetValue(k, out int[] pk);
+                    long off = isPacked ? pk[0] : offsets[k];
+                    int gen = isPacked ? pk[1] : k == xrefNum ? 0 : pdf.GenOf(k);
+                    byte[] row = { (byte)(isPacked ? 2 : 1), (byte)(off >> 24), (byte)(off >> 16), (byte)(off >> 8), (byte)off, (byte)(gen >> 8), (byte)gen };
                     xrData.Write(row, 0, row.Length);
                 }
                 byte[] xrBytes = xrData.ToArray();

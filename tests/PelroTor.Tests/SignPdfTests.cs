@@ -141,6 +141,12 @@ namespace PelroTor.Tests
             var reread = new PdfFile(fromStream);
             Assert.True(reread.LastIsXrefStream);
             Assert.Equal(2, Seal.ListPages(reread).Count);
+            // O mesmo com o startxref errado: o recuperador acha o Root no /XRef e o catálogo comprimido.
+            string xrefStream = PdfLex.Latin1.GetString(TestPdf.XrefStream());
+            string wrongStart = Regex.Replace(xrefStream, @"startxref\n\d+", "startxref\n9");
+            byte[] fromDamaged = Sign(PdfLex.Latin1.GetBytes(wrongStart), Place(1, 0.5, 0.8, 200, 54), Sheet(true));
+            AssertValid(fromDamaged, 1);
+            Assert.Contains("/Helvetica", new PdfFile(fromDamaged).GetObjText(3));
 
             string encrypted = PdfLex.Latin1.GetString(TestPdf.Plain(1)).Replace("/Root 1 0 R >>", "/Root 1 0 R /Encrypt 9 0 R >>");
             var locked = Assert.Throws<PdfException>(() => Sign(PdfLex.Latin1.GetBytes(encrypted), null, Sheet(false)));
