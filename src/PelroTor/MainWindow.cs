@@ -382,7 +382,7 @@ namespace PelroTor
                         r.Output = dest;
 
                         // Sem folha no documento, o manifesto sai em um relatório à parte.
-                        if (sheetMode == SignMode.NoManifest && !sheet.Added)
+                        if ((sheetMode == SignMode.NoManifest || sheet.Enabled && !sheetOnSigned && priorCounts[i] > 0) && !sheet.Added)
                         {
                             try
                             {
