@@ -37,7 +37,7 @@ namespace PelroTor
             {
                 if (e.Data.GetDataPresent(DataFormats.FileDrop)) e.Effect = DragDropEffects.Copy;
             };
-            DragDrop += (s, e) => SignFiles((string[])e.Data.GetData(DataFormats.FileDrop));
+            DragDrop += (s, e) => { if (signBtn.Enabled) SignFiles((string[])e.Data.GetData(DataFormats.FileDrop)); };
 
             var head = new Panel { Dock = DockStyle.Top, Height = 74, BackColor = Color.FromArgb(2, 11, 31) };
             var logo = new PictureBox
