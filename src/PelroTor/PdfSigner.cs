@@ -527,7 +527,8 @@ namespace PelroTor
 
             RSA rsaKey = cert.GetRSAPrivateKey();
             if (rsaKey == null) throw new PdfException("A chave deste certificado não pode ser usada para assinar.");
-            byte[] cms = Cades.Build(digest, cert, chainDer, rsaKey, now);
+            byte[] cms;
+            using (rsaKey) cms = Cades.Build(digest, cert, chainDer, rsaKey, now);
             if (cms.Length > ContentsBytes) throw new PdfException("A assinatura ficou maior que o espaço reservado no PDF.");
             byte[] hex = Encoding.ASCII.GetBytes(BitConverter.ToString(cms).Replace("-", ""));
             Buffer.BlockCopy(hex, 0, outPdf, beginC + 1, hex.Length);

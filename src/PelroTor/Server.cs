@@ -203,7 +203,8 @@ namespace PelroTor {
 
             RSA key = cert.GetRSAPrivateKey();
             if (key == null) return new Dictionary<string, object> { { "error", "a chave deste certificado não pode ser usada para assinar" } };
-            byte[] sig = key.SignData(data, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            byte[] sig;
+            using (key) sig = key.SignData(data, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
             return new Dictionary<string, object> { { "signature", Convert.ToBase64String(sig) } };
         }
     }
