@@ -109,7 +109,6 @@ namespace PelroTor {
                     DictEntry e;
                     if (!PdfLex.Find(dict, "Type", out e)) continue;
                     string type = PdfLex.Latin1.GetString(bf, e.ValueStart, e.ValueEnd - e.ValueStart);
-                    int rn, rg;
                     if (type == "/ObjStm") {
                         ObjStm os = GetObjStm(onum);
                         for (int i = 0; i < os.Nums.Length; i++) {
@@ -119,10 +118,8 @@ namespace PelroTor {
                             LastIsXrefStream = true; // só a xref em fluxo aponta objeto comprimido
                             if (os.Nums[i] > maxNum) maxNum = os.Nums[i];
                         }
-                    } else if (type == "/XRef" && PdfLex.Find(dict, "Root", out e) && PdfLex.RefNumber(PdfLex.Latin1.GetString(bf, e.ValueStart, e.ValueEnd - e.ValueStart), out rn, out rg)) {
-                        RootNum = rn;
-                        InfoRef = PdfLex.Find(dict, "Info", out e) ? PdfLex.Latin1.GetString(bf, e.ValueStart, e.ValueEnd - e.ValueStart) : null;
-                        IdText = PdfLex.Find(dict, "ID", out e) ? PdfLex.Latin1.GetString(bf, e.ValueStart, e.ValueEnd - e.ValueStart) : null;
+                    } else if (type == "/XRef" && PdfLex.Find(dict, "Root", out e)) {
+                        ReadTrailer(dict);
                     }
                 } catch (Exception) {
                 }
